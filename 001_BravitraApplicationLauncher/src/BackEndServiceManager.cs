@@ -1,8 +1,5 @@
 using Bravitra.ApplicationLauncher;
 using Bravitra.ApplicationLauncher.Managers;
-using Bravitra.ApplicationLauncher.Models;
-using Bravitra.ApplicationLauncher.Pages;
-using Bravitra.Core.Helpers;
 using Bravitra.Logging;
 using System;
 using System.Collections.Generic;
@@ -513,7 +510,7 @@ namespace Bravitra.ApplicationLauncher
                 // gives UtcNow plus 5 minutes, and 0 or -1 gives UtcNow.
                 result.Expiration = DateTime.UtcNow.AddSeconds(dto.expires_in > 0 ? dto.expires_in : 0);
                 result.AuthenticationStatus = AuthenticationStatus.Authenticated;
-                if (!silent) _loggingManager.Info($"Authentification of {username} succeded to the {Environment.ToString()} service environment", AppendStatus.ISO);
+                if (!silent) _loggingManager.Info($"Authentification of {username} succeded to the {Environment.ToString()} service environment", Bravitra.Logging.Shared.AppendStatus.Success);
 
                 return result;
             }
@@ -758,8 +755,8 @@ namespace Bravitra.ApplicationLauncher
             userMode = requestedMode ?? user._userMode;
             // The Standard channel is always allowed. Beta and Developer need a signed-in user
             // whose allowed mode permits that build. Developer is checked against
-            // BuildMode.Standard.
-            if (userMode != USERMODE.Standard && (!user.IsLoggedIn() || !UserModePolicy.CanUseBuild(user.MaximumAllowedMode, userMode == USERMODE.Beta ? BuildMode.Beta : BuildMode.Standard)))
+            // BuildMode.DEV.
+            if (userMode != USERMODE.Standard && (!user.IsLoggedIn() || !UserModePolicy.CanUseBuild(user.MaximumAllowedMode, userMode == USERMODE.Beta ? BuildMode.BETA : BuildMode.DEV)))
                 throw new UnauthorizedAccessException("The requested release channel is not authorized for this account.");
             // Anonymous requests get an empty token. The launcher query does not attach it.
             AuthToken = user.IsLoggedIn() ? user.AccessToken : string.Empty;

@@ -168,7 +168,7 @@ namespace Bravitra.ApplicationLauncher
                     var result = await updateManager.GetRemoteSoftwareUpdateInfo(SoftwareType.MEDICAL_DEVICE, silent);
                     if (result.IsValid())
                     {
-                        _loggingManager.Append("Server response is valid (Response message: " + result.Message + ")", AppendStatus.OKAY);
+                        _loggingManager.Append("Server response is valid (Response message: " + result.Message + ")", AppendStatus.OK);
 
                         // 0.0.0 is the marker set above for "nothing installed", so it is not
                         // printed as a real version.
@@ -231,7 +231,7 @@ namespace Bravitra.ApplicationLauncher
                         _loggingManager.Error("Strange... installation went ok, but no new version found on host");
                         return;
                     }
-                    _loggingManager.Append($"Newly Installed Version: {CurrentMDVersion} {CurrentMDBuildMode}", AppendStatus.OKAY);
+                    _loggingManager.Append($"Newly Installed Version: {CurrentMDVersion} {CurrentMDBuildMode}", AppendStatus.OK);
                 }
             }
             catch (Exception ex)
@@ -285,7 +285,7 @@ namespace Bravitra.ApplicationLauncher
                     var result = await updateManager.GetRemoteSoftwareUpdateInfo(SoftwareType.LAUNCHER, silent);
                     if (result.IsValid())
                     {
-                        _loggingManager.Append("Server response is valid (Response message: " + result.Message+ ")", AppendStatus.OKAY);
+                        _loggingManager.Append("Server response is valid (Response message: " + result.Message+ ")", AppendStatus.OK);
                         _loggingManager.Clean($"-> Installed Version     : {_launcherManager.version} {_launcherManager.buildMode}");
                         _loggingManager.Clean($"-> Latest Remote Version : {result.LatestVersion} {result.LatestBuildMode}");
                         if (result.LatestVersion > _launcherManager.version)
@@ -320,7 +320,7 @@ namespace Bravitra.ApplicationLauncher
                     }
                     if (!result.UpdateAvailable)
                     {
-                        _loggingManager.Append("Current Launcher version is up to date. No update is nessecary...", AppendStatus.OKAY);
+                        _loggingManager.Append("Current Launcher version is up to date. No update is nessecary...", AppendStatus.OK);
                         return;
                     }
                     if (!result.UpdateShallBeInstalled)
@@ -359,7 +359,7 @@ namespace Bravitra.ApplicationLauncher
                         // keeps running.
                         _engine.GetRequiredSoftwareService<SessionHistory>()
                             .Record("LauncherUpdateStarted", "Launcher installer started; restart requested.");
-                        _loggingManager.Append("Installer script started. Exiting current process to allow installation.", AppendStatus.OKAY);
+                        _loggingManager.Append("Installer script started. Exiting current process to allow installation.", AppendStatus.OK);
                         
                         // We started the installer, and we expect the installer to close the running Launcher
                         await Task.Delay(500);
@@ -500,7 +500,7 @@ namespace Bravitra.ApplicationLauncher
 
         private async Task ExecuteContinue(COMMAND_STRUCT cmd)
         {
-            _loggingManager.Append("Continuing launch process as per user command...", AppendStatus.OKAY);
+            _loggingManager.Append("Continuing launch process as per user command...", AppendStatus.OK);
             await _engine.TriggerDeveloperContinueAsync();
             await Task.CompletedTask;
         }
@@ -523,7 +523,7 @@ namespace Bravitra.ApplicationLauncher
             {
                 string loggedOutUser = _user.UserName;
                 _user.Logout();
-                _loggingManager.Append("User '" + loggedOutUser + "' logged out successfully.", AppendStatus.OKAY);
+                _loggingManager.Append("User '" + loggedOutUser + "' logged out successfully.", AppendStatus.OK);
             }
             else
             {
@@ -543,7 +543,7 @@ namespace Bravitra.ApplicationLauncher
                 {
                     if (_user.IsLoggedIn())
                     {
-                        _loggingManager.Append("User is currently logged in as '" + _user.UserName + "'.", AppendStatus.OKAY);
+                        _loggingManager.Append("User is currently logged in as '" + _user.UserName + "'.", AppendStatus.OK);
                     }
                     else
                     {
@@ -825,7 +825,7 @@ namespace Bravitra.ApplicationLauncher
             _loggingManager.Clean($"=== Connectivity - {environment} (F5 checks) ===", ConsoleColor.Magenta);
 
             // Both probes are started before awaiting so they run in parallel.
-            var internetTask = _backendManager.IsInternetAvailableAsync(cancellationToken: ct);
+            var internetTask = _backendManager.IsInternetAvailableAsync(ct: ct);
             var endpointTask = _backendManager.CheckEndpointHealthAsync(environment, ct);
             try
             {
@@ -868,7 +868,7 @@ namespace Bravitra.ApplicationLauncher
             _loggingManager.Clean("=== Overall status summary ===", ConsoleColor.Magenta);
             _loggingManager.Clean($"Launcher: {_launcherManager.version} {ConsoleStatusFormatting.BuildName(_launcherManager.buildMode)}",ConsoleReportColors.Build(_launcherManager.buildMode));
             var versions=ConsoleStatusFormatting.MainVersionLines(_mainAppManager.availableVersions.Select(app=>(app.Version,app.BuildMode,File.Exists(app.executablePath + ".exe"))));
-            for(int index=0;index<versions.Count;index++)_loggingManager.Clean((index==0 ? "Main App: " : "          ")+versions[index].line,versions[index].isSelected ? ConsoleReportColors.Build(versions[index].build) : ConsoleColor.Gray);
+            for(int index=0;index<versions.Count;index++)_loggingManager.Clean((index==0 ? "Main App: " : "          ")+versions[index].Line,versions[index].IsRunnable ? ConsoleReportColors.Build(versions[index].Build) : ConsoleColor.Gray);
             _loggingManager.Clean("Main App directory: " + directory + (current==null ? " (Prod root; no automatic launch candidate)" : ""));
             _loggingManager.Clean("Connectivity: " + connectivity,_backendManager.Environment==environment ? ConsoleReportColors.Connectivity(internet,endpoints) : ConsoleColor.Gray);
             _loggingManager.Clean("User: " + ConsoleStatusFormatting.User(_user.IsLoggedIn(),_user.UserName,_user._userMode), ConsoleReportColors.User(_user.IsLoggedIn(), _user._userMode));

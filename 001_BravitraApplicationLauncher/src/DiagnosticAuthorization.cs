@@ -15,7 +15,7 @@ internal static class DiagnosticAuthorization
 
     // The sign-in succeeds before the mode is known, so a non-Developer session must be undone
     // below.
-    var result = await login.SignInAsync(specification.loginName, specification.loginPassword, preserve: true);
+    var result = await login.SignInAsync(specification.loginName, specification.loginPassword, silent: true);
     ct.ThrowIfCancellationRequested();
     if (result.Status != LoginFlowStatus.Success)
       throw new UnauthorizedAccessException(result.Status switch

@@ -1,4 +1,3 @@
-using BravitraUtilities.Tests;
 
 namespace Bravitra.ApplicationLauncher;
 internal static class DiagnosticTestRunner

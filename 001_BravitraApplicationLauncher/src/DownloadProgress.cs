@@ -2,7 +2,7 @@ namespace Bravitra.ApplicationLauncher;
 
 internal static class DownloadProgress
 {
-    public static void Update(BravitraUtilities.UIFramework.UI.ProgressUpdate progress, long received, long? total, double bytesPerSecond)
+    public static void Update(ProgressUpdate progress, long received, long? total, double bytesPerSecond)
     {
         // Progress counts as known only for a positive total, so a zero or missing total shows an
         // indeterminate bar rather than dividing by zero.

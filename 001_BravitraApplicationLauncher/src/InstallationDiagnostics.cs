@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using BravitraUtilities.Tests;
 
 namespace Bravitra.ApplicationLauncher;
 
@@ -71,10 +70,10 @@ internal static class InstallationDiagnostics
 
         (string Name, InstalledMainAppDetail[] Candidates, InstalledMainAppDetail? Expected)[] cases =
         [
-            ("CrossChannel", [release, beta, dev], mode == USERMODE.SlowRoll ? dev : release),
+            ("CrossChannel", [release, beta, dev], mode == USERMODE.Developer ? dev : release),
             ("StableTie", [taggedBeta, release], release),
             ("NewerBeta", [release, newerBeta], mode == USERMODE.Standard ? release : newerBeta),
-            ("NoEligibleBuild", [dev], mode == USERMODE.SlowRoll ? dev : null),
+            ("NoEligibleBuild", [dev], mode == USERMODE.Developer ? dev : null),
             ("Empty", Array.Empty<InstalledMainAppDetail>(), null)
         ];
         foreach ((string name, InstalledMainAppDetail[] candidates, InstalledMainAppDetail? expected) in cases)

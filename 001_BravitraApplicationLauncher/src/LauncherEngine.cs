@@ -9,9 +9,7 @@ using Bravitra.Logging.Configuration;
 using Bravitra.Logging.Shared;
 using Bravitra.Utilities.ConfigurationManager;
 using Bravitra.Utilities.SoftwareService;
-using Bravitra.Utilities.Versioning;
 using Bravitra.UIFramework;
-using Bravitra.Applications.WinUI;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -99,7 +97,7 @@ namespace Bravitra.ApplicationLauncher
         public bool DeveloperOperationInProgress { get; set; }
         private LauncherEngine() { }
 
-        public static async Task<LauncherEngine> CreateAsync(IProgress<string> progress, CancellationToken ct)
+        public static async Task<LauncherEngine> CreateAsync(IProgress<string>? progress = null, CancellationToken ct = default)
         {
             var engine = new LauncherEngine();
             await engine.CreateSoftwareServicesAsync(progress, ct);
@@ -282,12 +280,12 @@ namespace Bravitra.ApplicationLauncher
                 new ConfigurationEntry<int>(
                     key: ConfigurationKeys[AVAILABLE_CONFIGURATIONS.UPDATE_POLICY],
                     value: 1,
-                    label: "Label: Update Launcher Policy",
-                    tooltip: "Help: 1 = update if newer, 2 = update if newer or equal, 3 = force (not rec.)",
-                    group: "Launcher",
+                    displayName: "Label: Update Launcher Policy",
+                    description: "Help: 1 = update if newer, 2 = update if newer or equal, 3 = force (not rec.)",
+                    category: "Launcher",
                     null,
                     null,
-                    validValues: ["1", "2", "3"],
+                    options: ["1", "2", "3"],
                     false,
                     "Launcher")
             };
@@ -1223,7 +1221,7 @@ namespace Bravitra.ApplicationLauncher
 
                 case LoginFlowStatus.RequiresPasswordUpdate:
                     _loggingManager?.Info("Login indicates account requires initial password change.");
-                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "Account requires password setup.", isError: true);
+                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "Account requires password setup.", error: true);
                     // Enter password update mode and show update UI
                     _passwordUpdateInProgress = true;
                     _pendingUserNameForPasswordUpdate = username;
@@ -1232,15 +1230,15 @@ namespace Bravitra.ApplicationLauncher
                     break;
 
                 case LoginFlowStatus.Failure:
-                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "General error.", isError: true);
+                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "General error.", error: true);
                     break;
                 
                 case LoginFlowStatus.CommunicationError:
-                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "Communication error.", isError: true);
+                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "Communication error.", error: true);
                     break;
                 case LoginFlowStatus.Cancelled:
                 default:
-                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "Invalid username or password.", isError: true);
+                    await _window.SetLoginStatusMessage(outcome.ErrorMessage ?? "Invalid username or password.", error: true);
                     break;
             }
         }

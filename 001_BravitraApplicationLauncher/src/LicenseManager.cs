@@ -153,8 +153,7 @@ namespace Bravitra.ApplicationLauncher
                 ex is InvalidOperationException)
             {
                 _loggingManager.Error(
-                    "Failed to record EULA acceptance: " + ex.Message,
-                    addFlagToMessage: true);
+                    "Failed to record EULA acceptance: " + ex.Message);
                 return (false, new MessageDetail(
                     "EULA acceptance could not be saved. Please retry."));
             }
@@ -243,8 +242,7 @@ namespace Bravitra.ApplicationLauncher
                     ex is InvalidOperationException)
                 {
                     _loggingManager.Error(
-                        "Failed to record EULA acceptance: " + ex.Message,
-                        addFlagToMessage: true);
+                        "Failed to record EULA acceptance: " + ex.Message);
                     return new EulaCheckResult(
                         EulaCheckStatus.PersistenceFailed,
                         latest,
@@ -380,8 +378,7 @@ namespace Bravitra.ApplicationLauncher
                 ex is System.Text.Json.JsonException)
             {
                 _loggingManager.Error(
-                    "EULA verification failed: " + ex.Message,
-                    addFlagToMessage: true);
+                    "EULA verification failed: " + ex.Message);
                 return new EulaCheckResult(
                     EulaCheckStatus.Unavailable,
                     null,
@@ -965,8 +962,7 @@ namespace Bravitra.ApplicationLauncher
             catch (Exception ex)
             {
                 _loggingManager.Error(
-                    "Failed to save ledger: " + ex.Message,
-                    addFlagToMessage: true);
+                    "Failed to save ledger: " + ex.Message);
                 throw;
             }
             finally
@@ -1138,7 +1134,7 @@ namespace Bravitra.ApplicationLauncher
                 var eulaText = await _backendManager.DownloadFile(
                     dto.DownLoadableURL,
                     temporaryPath,
-                    cancellationToken: token,
+                    ct: token,
                     silent: silent);
                 token.ThrowIfCancellationRequested();
 
@@ -1478,7 +1474,7 @@ namespace Bravitra.ApplicationLauncher
                         Success = false,
                         Status = remoteEULA.NoEulaAvailable
                             ? TestStatus.Skipped
-                            : TestStatus.Failure,
+                            : TestStatus.Failed,
                         Message = remoteEULA.NoEulaAvailable
                             ? "The server has no EULA document; document validation was skipped."
                             : "Remote EULA retrieval failed.",

@@ -1,5 +1,4 @@
 using System.Net;
-using Bravitra.ApplicationLauncher.Activation;
 
 namespace Bravitra.ApplicationLauncher
 {

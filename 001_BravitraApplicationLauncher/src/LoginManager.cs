@@ -1,8 +1,6 @@
 using Microsoft.IdentityModel.Tokens;
 using PdfSharp;
 using Bravitra.ApplicationLauncher.Managers;
-using Bravitra.ApplicationLauncher.Messages;
-using Bravitra.Logging.Message;
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
@@ -277,11 +275,11 @@ namespace Bravitra.ApplicationLauncher
 
         private void PrintUserDetailsToLogging()
         {
-            _loggingManager.Clean("Current Logged in User", foreColor: ConsoleColor.Yellow);
-            _loggingManager.Clean($"{"Username:",-20} {_user!.UserName}", foreColor: ConsoleColor.Yellow);
-            _loggingManager.Clean($"{"Current Mode:",-20} {_user._userMode} (maximum: {_user.MaximumAllowedMode})", foreColor: ConsoleColor.Yellow);
-            _loggingManager.Clean($"{"Service Environment:",-20} {_backend!.Environment}", foreColor: ConsoleColor.Yellow);
-            _loggingManager.Clean($"{"Expires:",-20} {_user.ExpiresAt}", foreColor: ConsoleColor.Yellow);
+            _loggingManager.Clean("Current Logged in User", color: ConsoleColor.Yellow);
+            _loggingManager.Clean($"{"Username:",-20} {_user!.UserName}", color: ConsoleColor.Yellow);
+            _loggingManager.Clean($"{"Current Mode:",-20} {_user._userMode} (maximum: {_user.MaximumAllowedMode})", color: ConsoleColor.Yellow);
+            _loggingManager.Clean($"{"Service Environment:",-20} {_backend!.Environment}", color: ConsoleColor.Yellow);
+            _loggingManager.Clean($"{"Expires:",-20} {_user.ExpiresAt}", color: ConsoleColor.Yellow);
         }
         /// <summary>
         /// Exchanges a temporary password for a new one. Success here does not sign the user in, so

@@ -1,4 +1,3 @@
-using Bravitra.ApplicationLauncher.Installation;
 using Bravitra.ApplicationLauncher.Managers;
 using System.Xml.Linq;
 using System.Text.Json;
@@ -521,7 +520,7 @@ public class MainAppDetailManager : ServiceManager, IDependsOn<FileSystemManager
             {
                 string label = $"v.{v.VersionString} {v.buildModeString}".Trim();
                 if (v.isCurrentVersion) label += " [Current]";
-                return (label, v.executablePath);
+                return (label, path: v.executablePath);
             })
             .Where(x => !string.IsNullOrWhiteSpace(x.label) && !string.IsNullOrWhiteSpace(x.path));
     }

@@ -1,4 +1,3 @@
-using Bravitra.Entities.User;
 
 namespace Bravitra.ApplicationLauncher;
 

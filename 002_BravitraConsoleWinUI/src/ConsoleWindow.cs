@@ -20,7 +20,7 @@ namespace Bravitra.Console.WinUI;
 
 public sealed class ConsoleWindow : Window
 {
-	private readonly DispatcherQueue _dispatcher;
+	private readonly Microsoft.UI.Dispatching.DispatcherQueue _dispatcher;
 	private StarConsole _console = null;
 	private const int MaxLines = 1000;
 	private string _appName = "";
@@ -42,7 +42,7 @@ public sealed class ConsoleWindow : Window
 	public ConsoleWindow(string appName = "", string? iconFile = null)
 	{
 		_appName = appName;
-		_dispatcher = DispatcherQueue.GetForCurrentThread();
+		_dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
 		_iconFile = iconFile;
 
 		Activated += (a, c) => FocusInput();

@@ -77,12 +77,12 @@ namespace Bravitra.Logging
         /// </summary>
         public IReadOnlyList<LogEntry> GetLogEntries()
         {
-            // Console history is preferred over the provider history. When no console is set, the
-            // provider history is used, and an empty list is returned when there is no provider
-            // either.
-            if (_console is not null)
+            // Console history is preferred over the provider history while it holds entries. When
+            // no console is set, or a detached one returns nothing, the provider history is used,
+            // and an empty list is returned when there is no provider either.
+            if (_console?.GetAllEntries() is { Count: > 0 } consoleEntries)
             {
-                return _console.GetAllEntries();
+                return consoleEntries;
             }
             return _starLoggerProvider?.GetHistory() ?? new List<LogEntry>();
         }
@@ -144,12 +144,11 @@ namespace Bravitra.Logging
             var (level, color, isHighlighted) = GetStatusStyle(status);
             var entry = new LogEntry(DateTimeOffset.Now, level, category, message, color: color, isHighlighted: isHighlighted);
 
-            _starLoggerProvider?.WriteLogEntry(entry);
-
             if (_console is not null)
             {
                 // With a console, the text joins the previous console line instead of starting a
                 // new one.
+                _starLoggerProvider?.WriteLogEntry(entry);
                 _console.AppendToLastLine(entry);
             }
             else
@@ -165,7 +164,7 @@ namespace Bravitra.Logging
         /// </summary>
         /// <param name="category">Optional category to preserve the same line key as the original message.</param>
         public void AppendOk(string? category = null) =>
-            Append("Ok", AppendStatus.Ok, category);
+            Append("Ok", AppendStatus.OK, category);
         
         /// <summary>
         /// Acentúa un texto en amarillo (ej. valores dinámicos como versiones, URLs, rutas) sin
@@ -189,7 +188,7 @@ namespace Bravitra.Logging
         /// </summary>
         private static (LogLevel level, ConsoleColor? color, bool isHighlighted) GetStatusStyle(AppendStatus status) => status switch
         {
-            AppendStatus.Ok => (LogLevel.Information, ConsoleColor.Green, false),
+            AppendStatus.OK => (LogLevel.Information, ConsoleColor.Green, false),
             AppendStatus.Success => (LogLevel.Information, ConsoleColor.Cyan, false),
             AppendStatus.Faded => (LogLevel.Information, null, true),
             AppendStatus.Warning => (LogLevel.Warning, null, true),
@@ -450,6 +449,9 @@ namespace Bravitra.Logging
             {
                 (_console as IDisposable)?.Dispose();
                 _loggerFactory?.Dispose();
+                // The provider was handed to the factory as an instance, so the factory does not
+                // dispose it; its file sink flushes the lines still queued.
+                _starLoggerProvider?.Dispose();
                 // The flag is set after disposal, so a repeated Dispose call does nothing.
                 _disposed = true;
             }

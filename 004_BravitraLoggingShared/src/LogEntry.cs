@@ -69,20 +69,20 @@ public class LogEntry
     }
 
     public LogEntry(DateTimeOffset timestamp, LogLevel level, string? category, string message,
-        string? callerMemberName = null, Exception? exception = null,
-        EventId eventId = default, ConsoleColor? color = null, bool? highlighted = null)
+        string? caller = null, Exception? exception = null,
+        EventId eventId = default, ConsoleColor? color = null, bool? isHighlighted = null)
     {
         Timestamp = timestamp;
         Level = level;
         Category = category;
         Message = message;
-        CallerMemberName = callerMemberName;
+        CallerMemberName = caller;
         Exception = exception;
         EventId = eventId;
         Color = color;
         // Writes the backing field so a null argument keeps the level-based highlight default
         // instead of forcing false.
-        _highlighted = highlighted;
+        _highlighted = isHighlighted;
     }
 
     /// <summary>
@@ -161,6 +161,7 @@ public class LogEntry
                 break;
 
             case LogOutputFormat.Minimal:
+            case LogOutputFormat.Prefix:
                 sb.Append(Timestamp.ToString(timestampFormat));
                 sb.Append(" [");
                 sb.Append(levelString(Level));
@@ -169,6 +170,7 @@ public class LogEntry
                 break;
 
             case LogOutputFormat.MessageOnly:
+            case LogOutputFormat.AsParagraph:
                 sb.Append(Message);
                 break;
 

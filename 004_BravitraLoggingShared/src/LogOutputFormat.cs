@@ -33,7 +33,17 @@ public enum LogOutputFormat
     /// <summary>
     /// Format without category
     /// </summary>
-    NoCategory
+    NoCategory,
+
+    /// <summary>
+    /// Timestamp and level prefix before the message: "time [LEVEL] message"
+    /// </summary>
+    Prefix,
+
+    /// <summary>
+    /// The message as a paragraph of its own, with the exception (if any) on the lines after it
+    /// </summary>
+    AsParagraph
 }
 
 /// <summary>
@@ -49,5 +59,6 @@ public enum AppendStatus
     Error,
     Critical,
     Highlighted,
-    OK
+    OK,
+    Faded
 }

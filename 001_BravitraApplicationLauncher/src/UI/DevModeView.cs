@@ -291,7 +291,7 @@ public sealed class DevModeView : UserControl
                 // exist, tagged "dev" and "production".
                 var environment = string.Equals(key, "dev", StringComparison.OrdinalIgnoreCase)
                     ? ServiceEnvironment.DEV
-                    : ServiceEnvironment.PRODUCTION;
+                    : ServiceEnvironment.PROD;
 
                 try
                 {
@@ -1127,7 +1127,7 @@ public sealed class DevModeView : UserControl
             // After a failure, Install buttons stay disabled until a later refresh succeeds.
             _refreshRequired = true;
             _engine.GetRequiredSoftwareService<Bravitra.Logging.StarLoggingManager>()
-                .Error("Unable to refresh F5 installations.", ex, methodName: nameof(RefreshInstallationsAsync), consoleEcho: true);
+                .Error("Unable to refresh F5 installations.", ex, caller: nameof(RefreshInstallationsAsync));
             if (_viewLoaded) SetError("Refresh failed. Press refresh to retry.");
         }
         finally
@@ -1190,7 +1190,7 @@ public sealed class DevModeView : UserControl
             }
             else
             {
-                logging.Error($"User '{username}' login failed: {result.ErrorMessage}", consoleEcho: true);
+                logging.Error($"User '{username}' login failed: {result.ErrorMessage}");
             }
             // A successful sign-in without Beta or Developer access still shows a message, because
             // the F5 controls stay locked. Every status except Success is shown as an error.
@@ -1205,7 +1205,7 @@ public sealed class DevModeView : UserControl
         }
         catch (Exception ex)
         {
-            logging.Error("Unexpected error during F5 login.", ex, methodName: nameof(LoginDeveloperAsync), consoleEcho: true);
+            logging.Error("Unexpected error during F5 login.", ex, caller: nameof(LoginDeveloperAsync));
             SetAccountStatus("Unable to sign in. Check your connection and try again.", true);
         }
         finally
@@ -1382,7 +1382,7 @@ public sealed class DevModeView : UserControl
         catch (Exception ex)
         {
             _engine.GetRequiredSoftwareService<Bravitra.Logging.StarLoggingManager>()
-                .Error("Unable to uninstall the selected Main App version.", ex, methodName: nameof(UninstallSelectedVersionAsync), consoleEcho: true);
+                .Error("Unable to uninstall the selected Main App version.", ex, caller: nameof(UninstallSelectedVersionAsync));
             SetError(ex.Message);
         }
         finally
@@ -1643,7 +1643,7 @@ public sealed class DevModeView : UserControl
         }
         catch ( Exception ex )
         {
-            _engine.GetRequiredSoftwareService<Bravitra.Logging.StarLoggingManager>().Error("Unable to load F5 installation details.", ex, methodName: nameof(LoadInstalledAppDetailsAsync), consoleEcho: true);
+            _engine.GetRequiredSoftwareService<Bravitra.Logging.StarLoggingManager>().Error("Unable to load F5 installation details.", ex, caller: nameof(LoadInstalledAppDetailsAsync));
             // The failure is always logged, but shown only if the panel is still the one this load
             // was for.
             if ( ! CanShowInstallationDetails( generation, token ) ) return;
@@ -1735,7 +1735,7 @@ public sealed class DevModeView : UserControl
         try
         {
             var internetCheck = _backendManager.IsInternetAvailableAsync(
-                cancellationToken: cancellation.Token);
+                ct: cancellation.Token);
             var endpointCheck = _backendManager.CheckEndpointHealthAsync(environment, cancellation.Token);
             await Task.WhenAll(internetCheck, endpointCheck);
 

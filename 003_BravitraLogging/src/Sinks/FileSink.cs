@@ -25,6 +25,8 @@ internal class FileSink : IDisposable
     private readonly string _sessionStartSuffix;
 
     private string? _currentFilePath;
+    private string? _currentBasePath;
+    private int _sizeRollPart;
     private DateTime _currentFileDate;
     private long _currentFileSize;
     private bool _disposed;
@@ -123,20 +125,29 @@ internal class FileSink : IDisposable
         lock (_fileLock)
         {
             var now = DateTime.Now;
-            string targetPath = GetFilePath(now);
+            string basePath = GetFilePath(now);
             // The size limit is a double, so 0.5 gives 524288 bytes before the cast.
-            long maxFileSizeBytes = (long)_options.MaxFileSizeMB * 1024 * 1024;
+            long maxFileSizeBytes = (long)(_options.MaxFileSizeMB * 1024 * 1024);
 
             // Check if we need to open a new file
-            if (_currentFilePath != targetPath || _currentFileSize >= maxFileSizeBytes)
+            if (_currentBasePath != basePath)
             {
-                _currentFilePath = targetPath;
+                _currentBasePath = _currentFilePath = basePath;
+                _sizeRollPart = 0;
                 _currentFileDate = now;
-                _currentFileSize = File.Exists(targetPath) ? new FileInfo(targetPath).Length : 0;
+                _currentFileSize = File.Exists(basePath) ? new FileInfo(basePath).Length : 0;
+            }
+            if (_currentFileSize >= maxFileSizeBytes)
+            {
+                // A full file is set aside: the session's live file is archived under its own
+                // name, any other file continues in the next numbered part.
+                if (_options.RollingInterval == RollingInterval.Session) ArchivePreviousSession();
+                else _currentFilePath = Path.ChangeExtension(basePath, null) + _options.FileNameSeparator + ++_sizeRollPart + Path.GetExtension(basePath);
+                _currentFileSize = File.Exists(_currentFilePath) ? new FileInfo(_currentFilePath!).Length : 0;
             }
 
             // Write to file
-            WriteLineToFile(targetPath, message);
+            WriteLineToFile(_currentFilePath!, message);
             // The size is tracked by hand instead of re-reading the file, which saves a stat call
             // per line. It counts UTF-8 bytes of the message plus the newline; the encoding
             // preamble is not counted.
@@ -167,8 +178,8 @@ internal class FileSink : IDisposable
     /// </summary>
     private string GetFilePath(DateTime date)
     {
-        // For session-based rolling, just use the base filename
-        if (_options.RollingInterval == RollingInterval.Session)
+        // For session-based rolling and a single file forever, just use the base filename
+        if (_options.RollingInterval is RollingInterval.Session or RollingInterval.Infinite)
         {
             // Use the configured filename directly
             return Path.Combine(_options.LogDirectory, $"{_options.FileNamePrefix}.{GetFileExtension()}");
@@ -177,7 +188,6 @@ internal class FileSink : IDisposable
         // For date-based rolling, add session suffix (HHmmss) to allow same-day restarts
         string? datePattern = _options.RollingInterval switch
         {
-            RollingInterval.Infinite => null,
             RollingInterval.Year => "yyyy",
             RollingInterval.Month => "yyyy-MM",
             RollingInterval.Day => "yyyy-MM-dd",
@@ -194,7 +204,7 @@ internal class FileSink : IDisposable
         string dateStamp;
         if (datePattern == null)
         {
-            // Fallback to timestamp if RollingInterval is Infinite/Unknown
+            // Fallback to timestamp if RollingInterval is unknown
             dateStamp = date.ToString("yyyy-MM-dd_HH-mm-ss");
         }
         else 

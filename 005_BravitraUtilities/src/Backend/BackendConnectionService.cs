@@ -54,7 +54,8 @@ namespace Bravitra.Utilities.Backend
                 return default;
 
             var stream = await response.Content.ReadAsStreamAsync();
-            return await JsonSerializer.DeserializeAsync<T>(stream);
+            // Read with the same web (camelCase, case-insensitive) names that PostAsJsonAsync writes.
+            return await JsonSerializer.DeserializeAsync<T>(stream, new JsonSerializerOptions(JsonSerializerDefaults.Web));
         }
     }
 

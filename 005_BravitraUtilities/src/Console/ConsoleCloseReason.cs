@@ -11,6 +11,7 @@ namespace Bravitra.Utilities.Console
         Unknown = 0,
         UserClosed,     // window close button / Alt+F4 / programmatic close
         ExitCommand,    // EXIT command issued by user
-        Programmatic    // app requested close through request close methods.
+        Programmatic,   // app requested close through request close methods.
+        DisposeOrHide   // the console was disposed or hidden by its owner.
     }
 }

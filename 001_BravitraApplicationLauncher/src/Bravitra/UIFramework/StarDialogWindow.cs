@@ -253,13 +253,13 @@ namespace Bravitra.UIFramework
             if (!_modeless && owner is not null)
             {
                 // Dim the owner while the dialog is up.
-                owner.ShowModalOverlayAsync(enabled: true, dimOpacity: 0.50, grayscale: false, durationMs: 160);
+                owner.ShowModalOverlayAsync(show: true, opacity: 0.50, useBlur: false, fadeMs: 160);
 
                 // On close, remove the owner’s dimming layer
                 Closed += async (_, __) =>
                 {
                     // Removes the dim layer asynchronously after the dialog has already closed.
-                    await owner.ShowModalOverlayAsync(false, 0.35, grayscale: true, durationMs: 160);
+                    await owner.ShowModalOverlayAsync(false, 0.35, useBlur: true, fadeMs: 160);
                 };
             }
 
@@ -377,7 +377,7 @@ namespace Bravitra.UIFramework
             {
                 // The separator depends on Bullets being non-null, not on it having items.
                 if (spec.Bullets != null)
-                    stack.Children.Add(StarWindow.MakeHairlineSeparator(thicknessDip: 0.28));
+                    stack.Children.Add(StarWindow.MakeHairlineSeparator(opacity: 0.28));
 
                 // Long text
                 stack.Children.Add(new TextBlock
@@ -598,7 +598,7 @@ namespace Bravitra.UIFramework
 
             Button MakeButton(string text, DialogResult r, bool primary)
             {
-                var b = CreateButton(StarButtonKind.Text, text, isPrimary: primary, customize: (btn) =>
+                var b = CreateButton(StarButtonKind.Text, text, highlightOnHover: primary, customize: (btn) =>
                 {
                     btn.Margin = new Thickness(8, 0, 0, 0);
                 });

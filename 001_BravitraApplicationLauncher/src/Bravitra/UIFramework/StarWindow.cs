@@ -1,3 +1,4 @@
+using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Input;
@@ -108,7 +109,7 @@ namespace Bravitra.UIFramework
         }
 
         // Convenience for subclasses
-        public Button CreateButton(StarButtonKind kind, string text, bool highlighted = false, Action<Button>? customize = null) => StarComponentFactory.CreateButton(Theme, kind, text, highlighted, customize);
+        public Button CreateButton(StarButtonKind kind, string text, bool highlightOnHover = false, Action<Button>? customize = null) => StarComponentFactory.CreateButton(Theme, kind, text, highlightOnHover, customize);
 
         protected void SetClosing(bool closing)
         {
