@@ -841,8 +841,8 @@ namespace Bravitra.ApplicationLauncher
             }
             catch { }
 
-            // Default URL is a light, highly-available endpoint
-            testUrl ??= "https://www.google.com/generate_204";
+            // Default URL is the light endpoint named by the ConnectivityProbeURL build setting
+            testUrl ??= _launcherManager?.ConnectivityProbeURL;
             timeout ??= TimeSpan.FromSeconds(5);
 
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, CancelToken);

@@ -41,6 +41,7 @@ namespace Bravitra.ApplicationLauncher
         public string MainAppAuthor { get; private set; } = "";
         public string ProdBaseURL { get; private set; } = "";
         public string DevBaseURL { get; private set; } = "";
+        public string ConnectivityProbeURL { get; private set; } = "";
         public string LauncherGatewayPath { get; private set; } = "";
         public string LauncherXPlatformVersion { get; private set; } = "";
         public string LauncherAppQueryPath { get; private set; } = "";
@@ -282,6 +283,7 @@ namespace Bravitra.ApplicationLauncher
             d.Add("MainAppAuthor", MainAppAuthor);
             d.Add("ProdBaseURL", ProdBaseURL);
             d.Add("DevBaseURL", DevBaseURL);
+            d.Add("ConnectivityProbeURL", ConnectivityProbeURL);
             d.Add("LauncherXPlatformVersion", LauncherXPlatformVersion);
             d.Add("LauncherGatewayPath", LauncherGatewayPath);
             d.Add("LauncherMainAppQueryPath", LauncherMainAppQueryPath);
@@ -384,6 +386,9 @@ namespace Bravitra.ApplicationLauncher
                             break;
                         case "DevBaseURL":
                             DevBaseURL = myMetaAttr.Value;
+                            break;
+                        case "ConnectivityProbeURL":
+                            ConnectivityProbeURL = myMetaAttr.Value;
                             break;
                         case "LauncherXPlatformVersion":
                             LauncherXPlatformVersion = myMetaAttr.Value;
