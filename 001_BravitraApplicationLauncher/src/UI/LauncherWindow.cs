@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Bravitra.UIFramework;
-using Bravitra.Utilities.Console;
+using Bravitra.Console.WinUI;
 using Bravitra.Utilities.SoftwareService;
 using Windows.UI;
 
