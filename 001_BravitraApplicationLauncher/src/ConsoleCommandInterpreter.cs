@@ -93,6 +93,12 @@ namespace Bravitra.ApplicationLauncher
                     case "logout":
                         await ExecuteLogout(cmd);
                         break;
+                    case "services":
+                        _loggingManager.Clean("=== Services ===", ConsoleColor.Magenta);
+                        _loggingManager.Clean($"{"Service",-30}State");
+                        foreach (var service in _engine.GetServiceManagers())
+                            _loggingManager.Clean($"{service.Name,-30}{(service.IsInitialized ? "Initialized" : "Not initialized")}", service.IsInitialized ? ConsoleReportColors.Passed : ConsoleReportColors.Failed);
+                        break;
                     case "continue":
                         await ExecuteContinue(cmd);
                         break;
@@ -236,7 +242,7 @@ namespace Bravitra.ApplicationLauncher
             }
             catch (Exception ex)
             {
-                _loggingManager.Error("lupdate failed: " + ex.Message, ex);
+                _loggingManager.Error("mdupdate failed: " + ex.Message, ex);
             }
         }
 

@@ -320,6 +320,12 @@ namespace Bravitra.ApplicationLauncher
             {
                 await HandlePasswordUpdateAsync(currentPassword, newPassword);
             });
+            _window.SetOnPasswordUpdateCancel(() =>
+            {
+                _passwordUpdateInProgress = false;
+                _pendingUserNameForPasswordUpdate = string.Empty;
+                _temporaryPasswordBeforeUpdate = string.Empty;
+            });
             
             _window.SetOnDeveloperContinue(HandleDeveloperContinue);
             // F5 works only during initialization and login, and not while the Beta choice dialog
@@ -1176,7 +1182,7 @@ namespace Bravitra.ApplicationLauncher
                 }
                 else
                 {
-                    _developerCompletionSource?.SetResult(true);
+                    _developerCompletionSource?.TrySetResult(true);
                 }
             }
             _devHotkeyActive = false;

@@ -43,6 +43,7 @@ namespace Bravitra.ApplicationLauncher.UI
         private Func<string, string, Task>? _onPasswordUpdate;
         private Func<Task>? _onDeveloperContinue;
         private Action? _onDevAbort;
+        private Action? _onPasswordUpdateCancel;
         private Action? _onDevHotkey;
 
         // One-shot close request: a user initiated close runs the OnUserExit
@@ -556,8 +557,9 @@ namespace Bravitra.ApplicationLauncher.UI
                     };
                     upv.CancelRequested += () =>
                     {
-                        // Cancel returns to the login page without awaiting the transition (fire
-                        // and forget).
+                        // Cancel ends the engine's password update and returns to the login page
+                        // without awaiting the transition (fire and forget).
+                        _onPasswordUpdateCancel?.Invoke();
                         _ = SetContentAsync(LauncherView.Login);
                     };
                 }
@@ -622,6 +624,7 @@ namespace Bravitra.ApplicationLauncher.UI
         
         public Task ShowPasswordUpdateAsync() => SetContentAsync(LauncherView.UpdatePassword);
         public void SetOnPasswordUpdate(Func<string, string, Task> callback) => _onPasswordUpdate = callback;
+        public void SetOnPasswordUpdateCancel(Action? onCancel) => _onPasswordUpdateCancel = onCancel;
 
         public async Task SetExecutionState(CurrentExecutionState state) 
         { 
@@ -654,9 +657,8 @@ namespace Bravitra.ApplicationLauncher.UI
 
                 case CurrentExecutionState.SPLASH:
 
-                    // The splash view is only switched to if it was never created; an existing
-                    // view is left as it is.
-                    if (_splashView == null) await SetContentAsync(LauncherView.Splash);
+                    // Switches to the splash unless it is already on screen (e.g. after developer settings).
+                    if (_leftContentHost!.Content is not SplashView) await SetContentAsync(LauncherView.Splash);
 
                     _splashView?.ShowStatusText(true);
                     await Task.Delay(1000);
@@ -680,7 +682,11 @@ namespace Bravitra.ApplicationLauncher.UI
 
                     return;
                 case CurrentExecutionState.UPDATE_LAUNCHER:
-                    if (_splashView == null) await SetContentAsync(LauncherView.Splash);
+                    if (_leftContentHost!.Content is not SplashView) await SetContentAsync(LauncherView.Splash);
+                    return;
+
+                case CurrentExecutionState.UPDATE_APPLICATION:
+                    await SetContentAsync(LauncherView.UpdateApp);
                     return;
 
                 case CurrentExecutionState.LOGIN:

@@ -90,7 +90,7 @@ namespace Bravitra.ApplicationLauncher.UI
 			// The year comes from the local clock each time the view is built.
 			_copyrightText = new TextBlock
 			{
-				Text = $"© {DateTime.Now.Year} Copyright Bravitra. All righs reserved.",
+				Text = $"© {DateTime.Now.Year} Copyright Bravitra. All rights reserved.",
 				FontSize = fontSize,
                 Foreground = _theme.FrontGroundColor ?? new SolidColorBrush(Color.FromArgb(255, 255, 255, 255)),
                 FontFamily= _theme.FontFamily ?? new Microsoft.UI.Xaml.Media.FontFamily("Segoe UI"),

@@ -70,6 +70,8 @@ namespace Bravitra.UIFramework
 
             // window background = full-screen overlay layer
             _rootGrid = new Grid { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
+            // Hooked before BuildButtons, so the default button's focus comes after the root's.
+            _rootGrid.Loaded += OnFirstLoaded;
 
             // “card” holding the dialog rows
             _card = new Grid
@@ -214,21 +216,15 @@ namespace Bravitra.UIFramework
 
             }
 
-            // full-screen root that completely owns the overlay experience
-            _rootGrid = new Grid
-            {
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Stretch,
-            };
-
             // just the card (no centering triple)
             _rootGrid.Children.Add(_card);
 
             _rootGrid.KeyDown += (s, e) =>
             {
-                // Enter acts only when a default button exists. Escape always yields Cancel, even
-                // for OK-only or YesNo dialogs.
-                if (e.Key == VirtualKey.Enter && defaultButton != DialogResult.None)
+                // Enter acts only when the default button exists and is enabled (not waiting for
+                // the confirmation tick). Escape always yields Cancel, even for OK-only or YesNo dialogs.
+                var defaultBtn = defaultButton switch { DialogResult.OK => _ok, DialogResult.Cancel => _cancel, DialogResult.Yes => _yes, DialogResult.No => _no, _ => null };
+                if (e.Key == VirtualKey.Enter && defaultBtn?.IsEnabled == true)
                 {
                     _result = defaultButton;
                     Close();
@@ -245,7 +241,6 @@ namespace Bravitra.UIFramework
             // Lets the root grid take focus so that its KeyDown handler receives Enter and Escape.
             _rootGrid.IsTabStop = true;
             GetContentHost().Content = _rootGrid;
-            _rootGrid.Loaded += OnFirstLoaded;
 
             ConfigureDialogWindowChrome(owner);
 
@@ -621,6 +616,11 @@ namespace Bravitra.UIFramework
                     // With OK alone, the single button is always primary.
                     _ok = MakeButton(Label("OK", btnText?.OK), DialogResult.OK, primary: true);
                     panel.Children.Add(_ok);
+                    break;
+
+                case DialogButtons.YesOnly:
+                    _yes = MakeButton(Label("Yes", btnText?.Yes), DialogResult.Yes, primary: true);
+                    panel.Children.Add(_yes);
                     break;
 
                 case DialogButtons.OKCancel:
