@@ -30,8 +30,12 @@ public enum AuthenticationStatus { NotAuthenticated, Authenticated, InvalidCrede
 
 public enum RemoteUpdateResponse { NA, NO_INTERNET, AUTHORIZATION_ERROR, SERVER_COMMUNICATION_ERROR, DATA_ERROR, NO_REMOTE_VERSION, REMOTE_VERSION_AVAILABLE, UNKNOWN_SERVER_RESPONSE }
 
-/// <summary>Outcome of a release query (RemoteSoftwareUpdateFetchValidation.Status).</summary>
-public enum SoftwareUpdateInfo { NA, UpdateDownloadReady, NoNewerVersion }
+/// <summary>
+/// Outcome of a release query (RemoteSoftwareUpdateFetchValidation.Status). The values after
+/// NoNewerVersion are failures, mirroring RemoteUpdateResponse's (an unknown answer counts as a
+/// communication error).
+/// </summary>
+public enum SoftwareUpdateInfo { NA, UpdateDownloadReady, NoNewerVersion, NoInternet, AuthorizationError, ServerCommunicationError, DataError }
 
 public enum TestStatus { NotStarted, Running, Success, Failed, Warning, Skipped, NotImplemented }
 

@@ -61,6 +61,8 @@ public sealed class RemoteSoftwareUpdateFetchValidation
     public Version LatestVersion { get; set; } = null;
     // Returns downloadable URL for the MSIX artifact if !IsValid = ""
     public string DownloadableURL { get; set; } = "";
+    // Returns the size in bytes the server gave for the artifact, 0 when unknown
+    public long Size { get; set; } = 0;
     // Returns release notes for the MSIX artifact
     public List<string> ReleaseNotes { get; set; } = new List<string>();
 
