@@ -1050,7 +1050,7 @@ namespace Bravitra.ApplicationLauncher
                             updateResult.Success = true;
                         }
                     }
-                    else
+                    else if (ver != new Version(0, 0, 0))
                     {
                         updateResult.UpdateResponse = RemoteUpdateResponse.DATA_ERROR;
                         updateResult.Message = "No download URL provided by server.";
