@@ -324,6 +324,11 @@ namespace Bravitra.ApplicationLauncher
                         _loggingManager.Clean($"Installed Version: {_launcherManager.version} {_launcherManager.buildMode}");
                         _loggingManager.Clean($"Latest Remote Version: {result.NewVersion} {result.buildMode}");
                     }
+                    if (result.ErrorOccured)
+                    {
+                        _loggingManager.Error("Updating the Launcher failed: " + result.Message);
+                        return;
+                    }
                     if (!result.UpdateAvailable)
                     {
                         _loggingManager.Append("Current Launcher version is up to date. No update is nessecary...", AppendStatus.OK);

@@ -7,12 +7,13 @@ namespace Bravitra.ApplicationLauncher;
 public partial class LauncherEngine
 {
     /// <summary>
-    /// Starts the version chosen in F5, or else the selected installed version (paths are stored
+    /// Starts the version chosen in F5, or else the current mode's installed version (paths are stored
     /// without ".exe"). With START_APP_ANONYMOUS_PIPE the session payload goes through a pipe.
     /// A failure is logged and shown on the splash; the launcher closes either way.
     /// </summary>
     private async Task OnApplicationStart()
     {
+        if (_explicitMainAppPath == null) _mainAppVersionManager!.SetCurrentVersionAsSelected();
         string exePath = (_explicitMainAppPath ?? _mainAppVersionManager!.GetSelectedVersionExecutablePath()) + ".exe";
         _exitResult.MainAppExeFilePath = exePath;
         try
@@ -24,6 +25,7 @@ public partial class LauncherEngine
         catch (Exception ex)
         {
             _loggingManager?.Error($"Starting {exePath} failed: {ex.Message}");
+            await _window.ShowWindow(CurrentExecutionState.SPLASH);
             _window.UpdateSplashStatusText("Error starting application: " + ex.Message, true);
             await Task.Delay(3000); // user feedback
         }

@@ -409,6 +409,7 @@ namespace Bravitra.ApplicationLauncher
 
         private void OnConsoleClosed(object? sender, EventArgs e)
         {
+            OnUI(() => _launcherWindow?.SetDeveloperConsoleActive(false));
         }
 
         /// <summary>

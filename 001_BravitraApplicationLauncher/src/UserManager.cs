@@ -110,7 +110,7 @@ public class UserManager : ServiceManager
                     clientRoles[client.Name] = List(client.Value, "roles");
             ClientRoles = clientRoles;
             MaximumAllowedMode = RealmRoles.Concat(ClientRoles.Values.SelectMany(roles => roles))
-                .Select(role => Enum.TryParse(role, true, out USERMODE mode) && Enum.IsDefined(mode) ? mode : USERMODE.Standard)
+                .Select(role => Enum.GetValues<USERMODE>().FirstOrDefault(mode => string.Equals(mode.ToString(), role, StringComparison.OrdinalIgnoreCase), USERMODE.Standard))
                 .Aggregate(USERMODE.Standard, (highest, mode) => UserModePolicy.Rank(mode) > UserModePolicy.Rank(highest) ? mode : highest);
         }
         catch (Exception ex) when (ex is ArgumentException or FormatException or JsonException or SecurityTokenException)

@@ -2,6 +2,7 @@ using Bravitra.ApplicationLauncher;
 using Bravitra.Logging;
 using Bravitra.Logging.Configuration;
 using ClosedXML.Excel;
+using System.Globalization;
 using Microsoft.Extensions.Logging;
 using PdfSharp.Pdf.IO;
 
@@ -15,19 +16,21 @@ public sealed class DiagnosticsReportTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
+    // The logging manager as LauncherEngine builds it, without a console.
+    private StarLoggingManager LauncherLogging() => new(new StarLoggerOptions
+    {
+        MinimumLevel = LogLevel.Trace, UseShortLevelNames = false, IncludeCallerMemberName = false, MaxHistoryEntries = 20_000,
+        FileLogging = new FileLoggerOptions
+        {
+            Enabled = true, Buffered = false, LogDirectory = _folder, FileNamePrefix = "APP PACK Launcher log", FileNameSuffix = ".txt",
+            MinimumLevel = LogLevel.Trace, MaxRetainedFiles = 500
+        }
+    });
+
     [Fact]
     public async Task ReadLogAsync_ReadsEventsAndErrorsOfALauncherLog()
     {
-        // The logging manager as LauncherEngine builds it, without a console.
-        var logging = new StarLoggingManager(new StarLoggerOptions
-        {
-            MinimumLevel = LogLevel.Trace, UseShortLevelNames = false, IncludeCallerMemberName = false, MaxHistoryEntries = 20_000,
-            FileLogging = new FileLoggerOptions
-            {
-                Enabled = true, Buffered = false, LogDirectory = _folder, FileNamePrefix = "APP PACK Launcher log", FileNameSuffix = ".txt",
-                MinimumLevel = LogLevel.Trace, MaxRetainedFiles = 500
-            }
-        });
+        var logging = LauncherLogging();
         var sessions = new SessionHistory(_folder, "APP PACK Launcher log", message => logging.Info(message));
         sessions.Record(SessionHistory.LauncherStarted, "Launcher 1.0.0 PROD started.");
         logging.Info("Application starting...");
@@ -43,6 +46,21 @@ public sealed class DiagnosticsReportTests : IDisposable
         Assert.Equal(new[] { false, true, false }, report.Entries.Select(entry => entry.IsError));
         Assert.Equal("User \"dev\" logged in.", report.Entries[2].Message);
         Assert.Equal("1 session event line(s) could not be read.", report.Warning);
+    }
+
+    [Fact]
+    public async Task ReadLogAsync_ReadsALogWrittenUnderACultureWithDotsInTheTime()
+    {
+        CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+        var logging = LauncherLogging();
+        new SessionHistory(_folder, "APP PACK Launcher log", message => logging.Info(message)).RecordLogin("dev");
+        logging.Dispose();
+        string path = Directory.GetFiles(_folder).Single();
+        Assert.Matches(@"^\d{4}-\d{2}-\d{2} \d{2}\.\d{2}\.\d{2}", File.ReadAllLines(path)[^1]);
+
+        var report = await SessionHistory.ReadLogAsync(path);
+
+        Assert.Equal("LoginSucceeded", Assert.Single(report.Entries).Kind);
     }
 
     [Fact]

@@ -34,7 +34,7 @@ public class UserManagerTests
             ["preferred_username"] = "beta.user", ["given_name"] = "Bea", ["family_name"] = "Tester", ["name"] = "Bea Tester",
             ["email"] = "bea@example.test", ["email_verified"] = true, ["sub"] = "sub-1", ["iss"] = "http://127.0.0.1:5080/releases",
             ["aud"] = "launcher", ["iat"] = In(TimeSpan.Zero), ["exp"] = In(TimeSpan.FromHours(1)), ["jti"] = "jti-1", ["sid"] = "sid-1",
-            ["scope"] = "openid profile", ["realm_access"] = new { roles = new[] { "offline_access", "BETA" } },
+            ["scope"] = "openid profile", ["realm_access"] = new { roles = new[] { "offline_access", "BETA", "0" } },
             ["resource_access"] = new Dictionary<string, object> { ["portal"] = new { roles = new[] { "viewer" } } }
         });
 
@@ -45,7 +45,7 @@ public class UserManagerTests
         Assert.Equal(USERMODE.Standard, user._userMode);
         Assert.Equal(("beta.user", "Bea Tester", "bea@example.test", "sub-1", "http://127.0.0.1:5080/releases"), (user.UserName, user.FullName, user.Email, user.Subject, user.Issuer));
         Assert.Equal("refresh-1", user.RefreshToken);
-        Assert.Equal(["offline_access", "BETA"], user.RealmRoles);
+        Assert.Equal(["offline_access", "BETA", "0"], user.RealmRoles);
         Assert.Equal(["viewer"], user.ClientRoles["portal"]);
         Assert.True(user.HasRole("viewer"));
         Assert.Contains(("Email", "bea@example.test"), user.GetUserDetails());

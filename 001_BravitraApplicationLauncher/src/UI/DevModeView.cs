@@ -347,7 +347,11 @@ public sealed class DevModeView : UserControl
             }
         };
         ToolTipService.SetToolTip(_consoleButton, "Open console");
-        _consoleButton.Click += ( _, _ ) => _console?.Display(true);
+        _consoleButton.Click += ( _, _ ) =>
+        {
+            _console?.Display(true);
+            SetConsoleActive(true);
+        };
 
         _continueButton = StarComponentFactory.CreateButton(_theme, StarButtonKind.Text, "Continue");
         _continueButton.Margin = new Thickness(8, 0, 0, 0);

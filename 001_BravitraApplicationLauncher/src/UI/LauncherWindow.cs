@@ -818,6 +818,7 @@ namespace Bravitra.ApplicationLauncher.UI
                 }
 
                 _splashView?.SetStatusText(message, error);
+                _updateAppView?.SetStatus(message);
             });
         }     
 
@@ -852,6 +853,11 @@ namespace Bravitra.ApplicationLauncher.UI
         public void RefreshDeveloperInstallations()
         {
             _devModeView?.RequestInstallationsRefresh();
+        }
+
+        public void SetDeveloperConsoleActive(bool active)
+        {
+            _devModeView?.SetConsoleActive(active);
         }
 
         public void UpdateOverlaychrome()
