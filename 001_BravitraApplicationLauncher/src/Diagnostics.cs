@@ -21,9 +21,9 @@ public class Diagnostics
 
     /// <summary>
     /// Only a verified Developer account may run diagnostics, so the specification's credentials are
-    /// checked before any test. The current user mode and environment run first, then, when the
-    /// specification asks, the other user modes and the other environment, each repeatCount times;
-    /// the original mode and environment are set again afterwards. An aborted run exports nothing.
+    /// checked before any test. The current user mode and environment run repeatCount times; the
+    /// validators read TestAllUserMode and TestAllServiceEnvironment from the specification and
+    /// cover the other modes and environments themselves. An aborted run exports nothing.
     /// </summary>
     public async Task Start(TestSpecification testSpec)
     {
@@ -51,46 +51,8 @@ public class Diagnostics
 
             var result = new DiagnoticsSummary { MetaData = CreateMetaData(testSpec) };
             var runs = new List<string>();
-            USERMODE mode = user._userMode;
-            ServiceEnvironment environment = backend.Environment;
             logging.Clean("=== Diagnostics ===", ConsoleReportColors.Heading);
-            await RunRepeatedAsync(testSpec, $"{environment}, {mode} mode", result, runs, run.Token);
-            if (testSpec.TestAllUserMode)
-            {
-                try
-                {
-                    foreach (var other in Enum.GetValues<USERMODE>().Where(other => other != mode))
-                    {
-                        run.Token.ThrowIfCancellationRequested();
-                        if (!user.SetUserMode(other))
-                        {
-                            logging.Warning($"User mode {other} is not allowed for this account; skipped.");
-                            continue;
-                        }
-                        await RunRepeatedAsync(testSpec, $"{environment}, {other} mode", result, runs, run.Token);
-                    }
-                }
-                finally { if (user._userMode != mode) user.SetUserMode(mode); }
-            }
-            if (testSpec.TestAllServiceEnvironment)
-            {
-                // Switching the environment signs the user out (BackEndServiceManager.SetEnvironment),
-                // which is why the environments come after the user modes.
-                try
-                {
-                    foreach (var other in new[] { ServiceEnvironment.PROD, ServiceEnvironment.DEV }.Where(other => other != environment))
-                    {
-                        run.Token.ThrowIfCancellationRequested();
-                        backend.SetEnvironment(other);
-                        await RunRepeatedAsync(testSpec, $"{other}, {user._userMode} mode", result, runs, run.Token);
-                    }
-                }
-                finally
-                {
-                    backend.SetEnvironment(environment);
-                    if (!user.IsLoggedIn()) logging.Warning("The environment change signed the diagnostics account out.");
-                }
-            }
+            await RunRepeatedAsync(testSpec, $"{backend.Environment}, {user._userMode} mode", result, runs, run.Token);
             result.MetaData.Description = string.Join("; ", runs);
             run.Token.ThrowIfCancellationRequested();
 
