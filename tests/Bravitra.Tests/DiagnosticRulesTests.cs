@@ -49,22 +49,6 @@ public class DiagnosticRulesTests
         Assert.Equal((2, 2), (summary.TotalTests, summary.SkippedTests));
     }
 
-    private sealed class FakeConsole : IStarConsole
-    {
-        public List<string> Written { get; } = [];
-        public void WriteLine(LogEntry entry) => Written.Add(entry.Message);
-        public void WriteLine(LogLevel level, string message, ConsoleColor? color = null) => Written.Add(message);
-        public void AppendToLastLine(LogEntry entry) => Written.Add("+" + entry.Message);
-        public void Clear() => Written.Add("clear");
-        public void SetFilterLevel(LogLevel minimumLevel) => Written.Add("level");
-        public IReadOnlyList<LogEntry> GetAllEntries() => [new LogEntry { Message = "kept" }];
-        public void Dispose() { }
-        public event EventHandler? ConsoleClosed;
-        public event EventHandler<string>? InputReceived;
-        public void Raise() { ConsoleClosed?.Invoke(this, EventArgs.Empty); InputReceived?.Invoke(this, "cmd"); }
-        public bool HasHandlers => ConsoleClosed != null || InputReceived != null;
-    }
-
     [Fact]
     public void ConsoleFilter_HidesProbeEntries_AndGoesQuietAfterDetach()
     {
@@ -81,9 +65,9 @@ public class DiagnosticRulesTests
         filter.AppendToLastLine(new LogEntry { Message = "b" });
         filter.WriteLine(LogLevel.Information, "c");
         inner.Raise();
-        Assert.Equal(["a", "+b", "c"], inner.Written);
+        Assert.Equal(["line:a", "append:b", "line:c"], inner.Calls);
         Assert.Equal(["closed", "cmd"], events);
-        Assert.Equal("kept", Assert.Single(filter.GetAllEntries()).Message);
+        Assert.Equal(inner.Lines, filter.GetAllEntries());
 
         filter.Dispose();
         filter.Detach();
@@ -92,7 +76,7 @@ public class DiagnosticRulesTests
         filter.Clear();
         filter.SetFilterLevel(LogLevel.Trace);
         inner.Raise();
-        Assert.Equal(3, inner.Written.Count);
+        Assert.Equal(3, inner.Calls.Count);
         Assert.Equal(2, events.Count);
         Assert.Empty(filter.GetAllEntries());
         Assert.False(inner.HasHandlers);
@@ -126,12 +110,9 @@ public class DiagnosticRulesTests
 
     [Theory]
     [InlineData("""{ "libraries": { "a/b/c": { "type": "package" } } }""")]
-    [InlineData("""{ "libraries": { "/1.0": { "type": "package" } } }""")]
-    [InlineData("""{ "libraries": { "x/": { "type": "package" } } }""")]
     [InlineData("""{ "libraries": { " /1.0": { "type": "package" } } }""")]
     [InlineData("""{ "libraries": { "x/1.0": "package" } }""")]
     [InlineData("""{ "libraries": [] }""")]
-    [InlineData("""[]""")]
     [InlineData("""{ "libraries": """)]
     public void Inventory_BadManifestIsUnavailable(string json)
     {

@@ -265,6 +265,25 @@ public class LauncherRulesTests
         Assert.Equal(new StatusReportOptions(packages, history), options);
     }
 
+    [Fact]
+    public void Eula_AcceptedNotRequiredOrDeferredProceed_AcceptanceIsPerSubject()
+    {
+        Assert.Equal(
+            [LicenseManager.EulaCheckStatus.AlreadyAccepted, LicenseManager.EulaCheckStatus.Accepted, LicenseManager.EulaCheckStatus.NotRequired, LicenseManager.EulaCheckStatus.Deferred],
+            Enum.GetValues<LicenseManager.EulaCheckStatus>().Where(status => new LicenseManager.EulaCheckResult(status, null!, "").CanProceed));
+
+        var eula = new LicenseManager.EulaItem();
+        var january = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        eula.Acceptances.Add(new() { Subject = "alice", AcceptedUtc = january.AddDays(1) });
+        eula.Acceptances.Add(new() { Subject = "bob", AcceptedUtc = january.AddDays(9) });
+        eula.Acceptances.Add(new() { Subject = "Alice", AcceptedUtc = january.AddDays(5) });
+        eula.Acceptances.Add(new() { Subject = "ALICE", AcceptedUtc = january });
+        Assert.True(eula.IsAcceptedBy("ALICE"));
+        Assert.False(eula.IsAcceptedBy("carol"));
+        Assert.Equal(january.AddDays(5), eula.GetLastAcceptedUtc("alice"));
+        Assert.Null(eula.GetLastAcceptedUtc("carol"));
+    }
+
     [Theory]
     [InlineData("", EulaReportAction.List, "latest")]
     [InlineData("list TRUE", EulaReportAction.List, "latest")]

@@ -122,11 +122,12 @@ public sealed class LoggingTests : IDisposable
     public void GetLogEntries_PrefersTheConsole_AndFallsBackToTheProviderWhenItIsEmpty()
     {
         var console = new FakeConsole();
-        using var log = Launcher(console);
+        var filter = new DiagnosticConsoleFilter(console);
+        using var log = Launcher(filter);
         log.Info("first");
         Assert.Same(console.Lines[0], Assert.Single(log.GetLogEntries()));
 
-        console.Detached = true;
+        filter.Detach();
         Assert.Equal("first", Assert.Single(log.GetLogEntries()).Message);
     }
 
@@ -142,23 +143,24 @@ public sealed class LoggingTests : IDisposable
         Assert.Contains("boom", entry.Format(LogOutputFormat.AsParagraph).Split(Environment.NewLine)[1]);
         Assert.Equal("Disk low", entry.Format(LogOutputFormat.MessageOnly));
     }
+}
 
-    /// <summary>Records what the logging manager hands the console.</summary>
-    private sealed class FakeConsole : IStarConsole
-    {
-        public List<string> Calls { get; } = new();
-        public List<LogEntry> Lines { get; } = new();
-        public List<LogEntry> Appended { get; } = new();
-        public bool Detached { get; set; }
+/// <summary>Records what it is handed (also used by DiagnosticRulesTests); Raise fires its events.</summary>
+internal sealed class FakeConsole : IStarConsole
+{
+    public List<string> Calls { get; } = new();
+    public List<LogEntry> Lines { get; } = new();
+    public List<LogEntry> Appended { get; } = new();
 
-        public void WriteLine(LogEntry entry) { Calls.Add("line:" + entry.Message); Lines.Add(entry); }
-        public void WriteLine(LogLevel level, string message, ConsoleColor? color = null) => WriteLine(new LogEntry(DateTimeOffset.Now, level, "", message));
-        public void AppendToLastLine(LogEntry entry) { Calls.Add("append:" + entry.Message); Appended.Add(entry); }
-        public void Clear() { }
-        public void SetFilterLevel(LogLevel minimumLevel) { }
-        public IReadOnlyList<LogEntry> GetAllEntries() => Detached ? [] : Lines;
-        public event EventHandler? ConsoleClosed { add { } remove { } }
-        public event EventHandler<string>? InputReceived { add { } remove { } }
-        public void Dispose() { }
-    }
+    public void WriteLine(LogEntry entry) { Calls.Add("line:" + entry.Message); Lines.Add(entry); }
+    public void WriteLine(LogLevel level, string message, ConsoleColor? color = null) => WriteLine(new LogEntry(DateTimeOffset.Now, level, "", message));
+    public void AppendToLastLine(LogEntry entry) { Calls.Add("append:" + entry.Message); Appended.Add(entry); }
+    public void Clear() => Calls.Add("clear");
+    public void SetFilterLevel(LogLevel minimumLevel) => Calls.Add("level");
+    public IReadOnlyList<LogEntry> GetAllEntries() => Lines;
+    public event EventHandler? ConsoleClosed;
+    public event EventHandler<string>? InputReceived;
+    public void Raise() { ConsoleClosed?.Invoke(this, EventArgs.Empty); InputReceived?.Invoke(this, "cmd"); }
+    public bool HasHandlers => ConsoleClosed != null || InputReceived != null;
+    public void Dispose() { }
 }

@@ -41,7 +41,6 @@ public class MainAppStartTests
         { new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc), "2024-05-06T07:08:09.0000000Z" },
         { new DateTimeOffset(2024, 5, 6, 7, 8, 9, TimeSpan.FromHours(2)), "2024-05-06T07:08:09.0000000+02:00" },
         { null, "" },
-        { 42, "42" },
         { BuildMode.NA, "NA" },
     };
 

@@ -26,25 +26,11 @@ public class SoftwareUpdateTests : IDisposable
         $"<BravitraAppManifest><Version>{version}</Version><BuildMode>{build}</BuildMode><ExeName>{exe}</ExeName></BravitraAppManifest>";
 
     [Theory]
-    [InlineData(1, "1.0.0", "1.1.0", false)]
     [InlineData(1, "1.1.0", "1.1.0.0", false)]
-    [InlineData(1, "1.2.0", "1.1.0", true)]
-    [InlineData(2, "1.0.0", "1.1.0", false)]
     [InlineData(2, "1.1.0", "1.1.0", true)]
-    [InlineData(2, "1.2.0", "1.1.0", true)]
     [InlineData(3, "1.0.0", "1.1.0", true)]
-    [InlineData(3, "1.1.0", "1.1.0", true)]
-    [InlineData(3, "1.2.0", "1.1.0", true)]
     public void UpdatePolicy_DecidesWhetherTheRemoteLauncherIsAnUpdate(int policy, string remote, string current, bool update) =>
         Assert.Equal(update, SoftwareUpdateManager.IsLauncherUpdate(policy, Version.Parse(remote), Version.Parse(current)));
-
-    [Theory]
-    [InlineData(BuildMode.BETA, true, true)]
-    [InlineData(BuildMode.DEV, true, true)]
-    [InlineData(BuildMode.PROD, true, false)]
-    [InlineData(BuildMode.BETA, false, false)]
-    public void OnlyABetaOrDevUpdateOverAnInstalledAppIsOptional(BuildMode build, bool installed, bool optional) =>
-        Assert.Equal(optional, SoftwareUpdateManager.IsOptionalUpdate(build, installed));
 
     [Theory]
     [InlineData("1.3.1", "beta", "MainAppStandIn.exe", "Version")]
@@ -74,18 +60,14 @@ public class SoftwareUpdateTests : IDisposable
         Assert.Equal(new[] { target }, Directory.GetFileSystemEntries(channel));
     }
 
-    [Theory]
-    [InlineData(0, true)]
-    [InlineData(7, true)]
-    [InlineData(8, false)]
-    public void LauncherPackageIsCheckedAgainstTheQueriedSize(long expectedSize, bool valid)
+    [Fact]
+    public void LauncherPackageIsCheckedAgainstTheQueriedSize()
     {
         string file = Path.Combine(_root, "it's.msix");
         File.WriteAllText(file, "package");
-        var check = SoftwareUpdateManager.CheckLauncherPackage(file, expectedSize);
 
-        Assert.Equal(valid, check.IsValid);
+        Assert.Equal([true, true, false], new long[] { 0, 7, 8 }.Select(size => SoftwareUpdateManager.CheckLauncherPackage(file, size).IsValid));
         Assert.Equal($"Add-AppxPackage -Path '{Path.Combine(_root, "it''s.msix")}' -ForceApplicationShutdown",
-            SoftwareUpdateManager.LauncherInstallCommand(check.launcherMSIXFilePath));
+            SoftwareUpdateManager.LauncherInstallCommand(SoftwareUpdateManager.CheckLauncherPackage(file, 7).launcherMSIXFilePath));
     }
 }

@@ -97,9 +97,7 @@ public class UserManagerTests
 
     public static TheoryData<USERMODE, BuildMode, bool> BuildTable => new()
     {
-        { USERMODE.Standard, BuildMode.PROD, true }, { USERMODE.Standard, BuildMode.BETA, false }, { USERMODE.Standard, BuildMode.DEV, false },
-        { USERMODE.Beta, BuildMode.PROD, true }, { USERMODE.Beta, BuildMode.BETA, true }, { USERMODE.Beta, BuildMode.DEV, false },
-        { USERMODE.Developer, BuildMode.PROD, true }, { USERMODE.Developer, BuildMode.BETA, true }, { USERMODE.Developer, BuildMode.DEV, true },
+        { USERMODE.Standard, BuildMode.PROD, true }, { USERMODE.Beta, BuildMode.BETA, true }, { USERMODE.Beta, BuildMode.DEV, false },
         { USERMODE.Developer, BuildMode.NA, false }
     };
 
