@@ -259,7 +259,7 @@ List<Release> LoadReleases(string kind)
     return releases;
 }
 
-// Zips the main-app build folder with the release folder's BravitraAppManifest.xml in place of its own.
+// Zips the main-app build folder with the release folder's BravitraAppManifest.xml.
 string? BuildMainAppZip(string folder, string channel, Version version, string versionText)
 {
     string manifestPath = Path.Combine(folder, "BravitraAppManifest.xml");
@@ -289,7 +289,7 @@ string? BuildMainAppZip(string folder, string channel, Version version, string v
         foreach (string file in Directory.GetFiles(mainAppBuildFolder, "*", SearchOption.AllDirectories))
         {
             string entry = Path.GetRelativePath(mainAppBuildFolder, file).Replace('\\', '/');
-            if (entry is "BravitraAppManifest.xml" or "received-payload.json") continue;
+            if (entry is "received-payload.json") continue;
             zip.CreateEntryFromFile(file, entry);
         }
         zip.CreateEntryFromFile(manifestPath, "BravitraAppManifest.xml");
