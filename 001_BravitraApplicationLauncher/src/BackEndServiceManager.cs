@@ -1,6 +1,7 @@
 using Bravitra.ApplicationLauncher;
 using Bravitra.ApplicationLauncher.Managers;
 using Bravitra.Logging;
+using Bravitra.Logging.Shared;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -510,7 +511,7 @@ namespace Bravitra.ApplicationLauncher
                 // gives UtcNow plus 5 minutes, and 0 or -1 gives UtcNow.
                 result.Expiration = DateTime.UtcNow.AddSeconds(dto.expires_in > 0 ? dto.expires_in : 0);
                 result.AuthenticationStatus = AuthenticationStatus.Authenticated;
-                if (!silent) _loggingManager.Info($"Authentification of {username} succeded to the {Environment.ToString()} service environment", Bravitra.Logging.Shared.AppendStatus.Success);
+                if (!silent) _loggingManager.Info($"Authentification of {username} succeded to the {Environment.ToString()} service environment", AppendStatus.Success);
 
                 return result;
             }

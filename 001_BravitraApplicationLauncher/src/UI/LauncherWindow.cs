@@ -624,7 +624,7 @@ namespace Bravitra.ApplicationLauncher.UI
         
         public Task ShowPasswordUpdateAsync() => SetContentAsync(LauncherView.UpdatePassword);
         public void SetOnPasswordUpdate(Func<string, string, Task> callback) => _onPasswordUpdate = callback;
-        public void SetOnPasswordUpdateCancel(Action? onCancel) => _onPasswordUpdateCancel = onCancel;
+        public void SetOnPasswordUpdateCancel(Action? callback) => _onPasswordUpdateCancel = callback;
 
         public async Task SetExecutionState(CurrentExecutionState state) 
         { 
