@@ -4,16 +4,41 @@ using Microsoft.UI.Xaml.Media;
 namespace Bravitra.UIFramework;
 
 /// <summary>A dialog's answer; None (0) means no answer yet.</summary>
-public enum DialogResult { None, OK, Cancel, Yes, No }
+public enum DialogResult
+{
+    None,
+    OK,
+    Cancel,
+    Yes,
+    No
+}
 
-public enum DialogButtons { OK, OKCancel, YesNo, YesNoCancel, YesOnly }
+public enum DialogButtons
+{
+    OK,
+    OKCancel,
+    YesNo,
+    YesNoCancel,
+    YesOnly
+}
 
 /// <summary>Choice: a short question; Readable: a read area for long text or a list.</summary>
-public enum DialogKind { Choice, Readable }
+public enum DialogKind
+{
+    Choice,
+    Readable
+}
 
-public enum ListKind { Plain, Bulleted }
+public enum ListKind
+{
+    Plain,
+    Bulleted
+}
 
-public enum StarButtonKind { Text }
+public enum StarButtonKind
+{
+    Text
+}
 
 /// <summary>The glyph (or custom element) in a dialog's header.</summary>
 public class DialogIconOptions
