@@ -109,8 +109,9 @@ namespace Bravitra.Console.WinUI
                     }
                     else
                     {
-                        // Without a default option, bare values are appended to Args alone, which
-                        // shifts every later option's value off its name's index.
+                        // Without a default option, bare values pair with an empty name, so every
+                        // later option's value stays at its name's index.
+                        _command.Parameters.Add("");
                         _command.Args.Add(tok);
                     }
 

@@ -596,7 +596,9 @@ public sealed class ConsoleWindow : Window
 		}
 		else
 		{
-			// At the end of history, return to blank user input (prompt remains)
+			// At the end of history, return to blank user input (prompt remains); the index goes
+			// past the newest entry so Up shows the newest one again.
+			_console.CommandHistoryIndex = _console.CommandHistory.Count;
 			InitializePrompt();
 		}
 	}

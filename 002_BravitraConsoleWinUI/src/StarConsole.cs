@@ -150,7 +150,7 @@ namespace Bravitra.Console.WinUI
             // The entry is always stored; the filter only decides whether it is drawn now, so a
             // later filter change can replay it.
             if (PassesDisplayFilter(entry))
-                _consoleWindow?.DispatcherQueue.TryEnqueue(() => _consoleWindow.AppendMessage(entry));
+                _consoleWindow?.DispatcherQueue.TryEnqueue(() => _consoleWindow?.AppendMessage(entry));
         }
 
         public void AppendToLastLine(LogEntry entry)
@@ -213,7 +213,7 @@ namespace Bravitra.Console.WinUI
         {
             _consoleWindow?.DispatcherQueue.TryEnqueue(() =>
             {
-                _consoleWindow.ClearOutput();
+                _consoleWindow?.ClearOutput();
                 ReplayHistory();
             });
         }
@@ -309,7 +309,7 @@ namespace Bravitra.Console.WinUI
                     // requested.
                     _ = Task.Delay(100).ContinueWith(_ =>
                         _consoleWindow?.DispatcherQueue.TryEnqueue(() =>
-                            _consoleWindow.FocusInput()));
+                            _consoleWindow?.FocusInput()));
                 }
             }
             else
@@ -703,6 +703,8 @@ namespace Bravitra.Console.WinUI
                 Directory.CreateDirectory(tempFolder);
 
                 var safeAppName = string.IsNullOrWhiteSpace(_mainAppName) ? "StarConsole" : _mainAppName;
+                foreach (var c in Path.GetInvalidFileNameChars())
+                    safeAppName = safeAppName.Replace(c, '_');
                 // The timestamp to the second keeps exports unique unless two happen within the
                 // same second, in which case the file is overwritten.
                 var fileName = $"{safeAppName}_log_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
@@ -994,7 +996,7 @@ namespace Bravitra.Console.WinUI
             _isBusy = busy;
             _consoleWindow?.SetBusyState(busy);
             if (!busy)
-                _consoleWindow?.DispatcherQueue.TryEnqueue(() => _consoleWindow.FocusInput());
+                _consoleWindow?.DispatcherQueue.TryEnqueue(() => _consoleWindow?.FocusInput());
         }
 
         // ── Color helpers ─────────────────────────────────────────────────────────

@@ -51,6 +51,14 @@ public sealed class ConsoleTests : IDisposable
     }
 
     [Fact]
+    public void ParseCommandLine_WithoutDefaultOption_KeepsOptionsWithTheirValues()
+    {
+        var cmd = new ConsoleCommand("echo").ParseCommandLine("echo hello -name ana");
+
+        Assert.Equal(("ana", "hello ana"), (cmd.GetArgumentOfParameter("name"), string.Join(" ", cmd.Args)));
+    }
+
+    [Fact]
     public async Task AppCommand_GoesToTheExternalHandler()
     {
         using var console = NewConsole();
