@@ -28,8 +28,9 @@ namespace Bravitra.Utilities.Console
             var tcs = new TaskCompletionSource<object>();
 
             // The callback runs on the queue's thread. Its exception is delivered through the
-            // returned task instead of being raised on that thread.
-            dispatcherQueue.TryEnqueue(() =>
+            // returned task instead of being raised on that thread; a queue that refuses it fails
+            // the task.
+            bool queued = dispatcherQueue.TryEnqueue(() =>
             {
                 try
                 {
@@ -42,6 +43,8 @@ namespace Bravitra.Utilities.Console
                 }
 
             });
+            if (!queued)
+                tcs.SetException(new InvalidOperationException("The dispatcher queue did not accept the callback."));
 
             return tcs.Task;
         }
@@ -498,6 +501,8 @@ namespace Bravitra.Utilities.Console
                     if (!cmd.Trim().Equals("exit", StringComparison.OrdinalIgnoreCase))
                         InitializePrompt();
 
+                    // Marked before the await, while the key is still being routed.
+                    e.Handled = true;
                     await console.ParseUserCommand(cmd);
 
                     // ExitRequested is read only after the awaited command has finished.
@@ -506,7 +511,6 @@ namespace Bravitra.Utilities.Console
                         console.Display(false);
                         return;
                     }
-                    e.Handled = true;
                     return;
 
                 case Windows.System.VirtualKey.Up:
@@ -539,11 +543,12 @@ namespace Bravitra.Utilities.Console
             if (console == null || console.CommandHistory.Count == 0)
                 return;
 
-            // At or past the newest entry, Down resets to a bare prompt and leaves the history
-            // index where it is.
+            // At or past the newest entry, Down resets to a bare prompt and moves the history
+            // index past the newest entry, so that Up shows the newest again.
             if (console.CommandHistoryIndex >= console.CommandHistory.Count - 1)
             {
                 // Past end: clear command area but keep prompt
+                console.CommandHistoryIndex = console.CommandHistory.Count;
                 InitializePrompt();
                 return;
             }

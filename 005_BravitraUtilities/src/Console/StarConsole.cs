@@ -148,7 +148,9 @@ namespace Bravitra.Utilities.Console
             public bool Closed;
         }
         // ---- Script If/EndIf state (stack supports nesting) ----
-        private readonly Stack<IfFrame> _ifStack = new Stack<IfFrame>();
+        private Stack<IfFrame> _ifStack = new Stack<IfFrame>();
+        // ---- script files being compiled, to stop a script that calls itself ----
+        private readonly HashSet<string> _compilingScripts = new HashSet<string>();
         public enum OUTPUT_TYPE
         {
             DEBUG = 0,
@@ -195,7 +197,7 @@ namespace Bravitra.Utilities.Console
                 {
                     _consoleWindow.DispatcherQueue.TryEnqueue(() =>
                     {
-                        _consoleWindow.FocusInput();
+                        _consoleWindow?.FocusInput();
                     });
                 }
             }
@@ -439,11 +441,12 @@ namespace Bravitra.Utilities.Console
                 }
             }
 
-            if (!Directory.Exists(Path.GetDirectoryName(this.LogFilePath)))
+            string? logFolder = Path.GetDirectoryName(this.LogFilePath);
+            if (!string.IsNullOrEmpty(logFolder) && !Directory.Exists(logFolder))
             {
                 try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(this.LogFilePath));
+                    Directory.CreateDirectory(logFolder);
                 }
                 catch (Exception)
                 {
@@ -482,9 +485,9 @@ namespace Bravitra.Utilities.Console
         }
         public void Display(bool show)
         {
-            ExitRequested = false;
             if (show)
             {
+                ExitRequested = false;
                 if (_consoleWindow != null)
                 {
                     _pendingCloseReason = ConsoleCloseReason.Programmatic;
@@ -510,7 +513,7 @@ namespace Bravitra.Utilities.Console
                 {
                     _consoleWindow?.DispatcherQueue.TryEnqueue(() =>
                     {
-                        _consoleWindow.FocusInput();
+                        _consoleWindow?.FocusInput();
                     });
                 });
             }
@@ -591,7 +594,16 @@ namespace Bravitra.Utilities.Console
             // ---------------------------------------------------------------------------
             // Stand-alone IF directive double-check (file processing also looks here):
             // Detect if(expr) … even when it is *not* a script file.
-            var ifParse = ParseIfDirective(command_let);
+            IfParseResult ifParse;
+            try
+            {
+                ifParse = ParseIfDirective(command_let);
+            }
+            catch (Exception e)
+            {
+                cmds.compile_msg = e.Message;
+                return;
+            }
 
             switch (ifParse)
             {
@@ -915,13 +927,13 @@ namespace Bravitra.Utilities.Console
                 return;
             }
             await _consoleWindow.DispatcherQueue.EnqueueAsync(() =>
-                     Out(message, outputType, false));
+                     Out(message, outputType, log));
         }
         private void out_history()
         {
             foreach (var output_Item in this.output_Items)
             {
-                out_to_console(output_Item.values);
+                out_to_console(output_Item.values, false);
             }
         }
         private List<(string, Color)> CompileOutPutItem(
@@ -961,7 +973,7 @@ namespace Bravitra.Utilities.Console
         }
 
 
-        private void out_to_console(List<(string, Color)> values)
+        private void out_to_console(List<(string, Color)> values, bool toLogFile = true)
         {
             if (_consoleWindow != null)
             {
@@ -971,7 +983,8 @@ namespace Bravitra.Utilities.Console
                 });
             }
 
-            save_to_logfile(string.Concat(values.Select(v => v.Item1)));
+            if (toLogFile)
+                save_to_logfile(string.Concat(values.Select(v => v.Item1)));
         }
         private void save_to_logfile(string txt)
         {
@@ -1055,11 +1068,18 @@ namespace Bravitra.Utilities.Console
         private void CompileScriptFile(ref COMMAND_COMPILATION cmds, string file_path)
         {
             cmds.compile = false;
-            _ifStack.Clear();   // reset IF state for this script
 
             if (File.Exists(file_path))
             {
+                if (!_compilingScripts.Add(file_path))
+                {
+                    cmds.compile_msg = "Script file \"" + file_path + "\" calls itself";
+                    return;
+                }
                 Out("Executing script file: " + file_path, OUTPUT_TYPE.VERBOSE);
+                // this script gets its own IF state; the caller's comes back when it is compiled
+                Stack<IfFrame> callerIfStack = _ifStack;
+                _ifStack = new Stack<IfFrame>();
                 try
                 {
                     string[] lines_of_file = File.ReadAllLines(file_path);
@@ -1113,11 +1133,18 @@ namespace Bravitra.Utilities.Console
                                 continue;
 
                             case IfParseResult.SingleLine_Execute:
+                                // inside a false block the line is skipped like any other command line
+                                if (_ifStack.Any(f => !f.Execute))
+                                    goto default;
                                 // Execute the command part that followed ')'
                                 int idx = l.IndexOf(')');
                                 string remainder = l[(idx + 1)..].Trim();
                                 // The remainder is the actual command text; we compile it normally:
                                 CompileExpandedCommand(ref cmds, remainder, linecount, file_path);
+                                if (!cmds.compile)
+                                {
+                                    return; // error
+                                }
                                 break;
 
                             case IfParseResult.NotAnIf:
@@ -1156,6 +1183,11 @@ namespace Bravitra.Utilities.Console
                 catch (Exception e)
                 {
                     cmds.compile_msg = $"Failed to compile script file \"{file_path}\" ({e.Message})";
+                }
+                finally
+                {
+                    _ifStack = callerIfStack;
+                    _compilingScripts.Remove(file_path);
                 }
             }
             else
@@ -1331,20 +1363,21 @@ namespace Bravitra.Utilities.Console
             // If we reached here, the file either existed or was created.
             // Now, ask the OS to open it in the default text editor.
             Out("Opening script \"" + scriptFilePath + "\"...", OUTPUT_TYPE.VERBOSE);
-            try
+            // The editor is started off this thread, so the failure is caught there.
+            Task.Run(() =>
             {
-                Task.Run(() =>
+                try
                 {
                     System.Diagnostics.Process.Start(new ProcessStartInfo(scriptFilePath)
                     {
                         UseShellExecute = true
                     });
-                });
-            }
-            catch(Exception e)
-            {
-                Out("Could not open the file\"" + scriptFilePath + "\"in Windows (" + e.Message + ")", OUTPUT_TYPE.ERROR);
-            }
+                }
+                catch(Exception e)
+                {
+                    Out("Could not open the file\"" + scriptFilePath + "\"in Windows (" + e.Message + ")", OUTPUT_TYPE.ERROR);
+                }
+            });
         }
         private void ExecuteCompileCommand(COMMAND_STRUCT cmd)
         {
