@@ -34,8 +34,6 @@ namespace Bravitra.ApplicationLauncher.UI
 
         private StarConsole? _console = null;
         private Border? _developerBackgroundShade = null;
-        private Grid? _statusRoot = null, _statusSecondary = null;
-        private TextBlock? _secText = null;
 
         // Callbacks supplied by the launcher logic.
         private Func<string, string, Task>? _onLoginAttempt;
@@ -165,7 +163,7 @@ namespace Bravitra.ApplicationLauncher.UI
                     {
                         // Exit cleanup runs before the window goes away. Any failure is swallowed
                         // so the finally block always reaches CloseWindow.
-                        if (_onUserExit != null) await _onUserExit("User clicked close", "TitleBar");
+                        if (_onUserExit != null) await Task.WhenAll(Array.ConvertAll(_onUserExit.GetInvocationList(), exit => ((Func<string, string, Task>)exit)("User clicked close", "TitleBar")));
                     }
                     catch { /* cleanup failed; close regardless */ }
                     finally
@@ -434,7 +432,7 @@ namespace Bravitra.ApplicationLauncher.UI
 
                 try
                 {
-                    if (_onUserExit != null) await _onUserExit("User clicked close", "");
+                    if (_onUserExit != null) await Task.WhenAll(Array.ConvertAll(_onUserExit.GetInvocationList(), exit => ((Func<string, string, Task>)exit)("User clicked close", "")));
                 }
                 catch { /* cleanup failed; close regardless */ }
                 finally
@@ -797,9 +795,10 @@ namespace Bravitra.ApplicationLauncher.UI
 
         public Task ShowErrorAsync(string message)
         {
-            _secText!.Text = message;
-            _statusRoot!.Opacity = 1;
-            _statusSecondary!.Opacity = 1;
+            // The error shows on the status view's secondary line.
+            _statusView!.Show(true);
+            _statusView.ShowSecondary(true);
+            _statusView.SetSecondaryMessage(message);
             return Task.CompletedTask;
         }
 
@@ -839,8 +838,8 @@ namespace Bravitra.ApplicationLauncher.UI
         // The launcher logic subscribes here to run its exit cleanup before the window closes.
         public void SetOnUserExit(Func<string, string, Task> AttemptCallback)
         {
-            // The exit callback is combined with any earlier ones. It is awaited by both close
-            // paths before the window closes.
+            // The exit callback is combined with any earlier ones. Both close paths await every
+            // one of them before the window closes.
             _onUserExit += AttemptCallback;
         }
 

@@ -50,9 +50,10 @@ namespace Bravitra.ApplicationLauncher.UI
 			_status.FontFamily = _theme.FontFamily ?? new FontFamily("Segoe UI");
 			_status.Margin = new Thickness(0, 6, 0, 0);
 
+			// Two rows: the header on top, the status line below it.
+			root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+			root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 			root.Children.Add(header);
-			// Root has no row definitions, so row 1 collapses to the single implicit row and the
-			// status overlaps the header.
 			Grid.SetRow(_status, 1);
 			root.Children.Add(_status);
 

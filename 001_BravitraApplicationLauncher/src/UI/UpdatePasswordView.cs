@@ -187,6 +187,8 @@ namespace Bravitra.ApplicationLauncher.UI
 		{
 			_statusText.Text = "";
 			_statusText.Foreground = _theme.ErrorColor;
+			// Shown again, as SetError leaves the status faded out.
+			_ = StarWindow.FadeIn(_statusText, 0);
 
 			string current = _current.Password;
 			string newPass = _newPass.Password;
@@ -239,14 +241,16 @@ namespace Bravitra.ApplicationLauncher.UI
 		{
 			_statusText.Text = message;
 			_statusText.Foreground = error ? _theme.ErrorColor : _theme.FrontGroundColor;
+			_ = StarWindow.FadeIn(_statusText, 0);
 		}
 
 		/// <summary>
-		/// Hides the form by opacity only, so the boxes and buttons still take up layout space and
-		/// stay enabled.
+		/// Hides the form by opacity only, so the boxes and buttons still take up layout space. The
+		/// update button is disabled, so neither Enter nor a click raises the request again.
 		/// </summary>
 		public void ShowSuccess(string message = "Password updated successfully.")
 		{
+			_updateButton.IsEnabled = false;
 			_current.Opacity = 0;
 			_newPass.Opacity = 0;
 			_confirmPass.Opacity = 0;

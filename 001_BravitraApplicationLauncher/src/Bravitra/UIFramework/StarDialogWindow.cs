@@ -520,7 +520,7 @@ namespace Bravitra.UIFramework
                 p.IsAlwaysOnTop = !_modeless;                                 // modal dialogs should be on top
             }
 
-            // Parent to the main window and disable it (true modal)
+            // Parent to the main window and, unless modeless, disable it (true modal)
             if (owner is not null)
             {
                 var ownerHwnd = WindowNative.GetWindowHandle(owner);
@@ -528,13 +528,14 @@ namespace Bravitra.UIFramework
                 // Make this dialog’s owner the main window
                 SetWindowLongPtr(hwnd, GWLP_HWNDPARENT, ownerHwnd);
 
-                // Disable interaction with the main window while the dialog is up
-                EnableWindow(ownerHwnd, false);
+                // Disable interaction with the main window while a modal dialog is up
+                if (!_modeless) EnableWindow(ownerHwnd, false);
 
-                // Re-enable when we close
+                // Re-enable when we close, and stop listening for the owner's close
                 Closed += (_, _) =>
                 {
-                    EnableWindow(ownerHwnd, true);
+                    if (!_modeless) EnableWindow(ownerHwnd, true);
+                    owner.Closed -= OnClosed;
                 };
 
                 // Close the dialog when the owner closes

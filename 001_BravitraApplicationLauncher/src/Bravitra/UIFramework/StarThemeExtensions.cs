@@ -14,7 +14,8 @@ public static class StarThemeExtensions
 
     /// <summary>
     /// Every brush is rebuilt so that changing a brush on the dialog theme never alters the source
-    /// theme. Tint colours, opacity and backdrop values are copied as they stand. The dialog theme
+    /// theme; a null default button border stays null. Tint colours, opacities, button geometry and
+    /// animation values and backdrop values are copied as they stand. The dialog theme
     /// always hides the title bar, cannot be resized and is not centred on launch. Width and height
     /// are 640 by 360 unless other values are passed.
     /// </summary>
@@ -39,6 +40,8 @@ public static class StarThemeExtensions
         DefaultButtonHoverForeground = CloneBrush(t.DefaultButtonHoverForeground),
         DefaultButtonPressedBackground = CloneBrush(t.DefaultButtonPressedBackground),
         DefaultButtonPressedForeground = CloneBrush(t.DefaultButtonPressedForeground),
+        DefaultButtonBorder = t.DefaultButtonBorder is null ? null : CloneBrush(t.DefaultButtonBorder),
+        DefaultButtonBorderHover = CloneBrush(t.DefaultButtonBorderHover),
 
         ButtonPressedBackground = CloneBrush(t.ButtonPressedBackground),
         ButtonPressedForeground = CloneBrush(t.ButtonPressedForeground),
@@ -46,7 +49,13 @@ public static class StarThemeExtensions
         ButtonForeground = CloneBrush(t.ButtonForeground),
         ButtonHoverBackground = CloneBrush(t.ButtonHoverBackground),
         ButtonHoverForeground = CloneBrush(t.ButtonHoverForeground),
+        ButtonBorder = CloneBrush(t.ButtonBorder),
         ButtonBorderHover = CloneBrush(t.ButtonBorderHover),
+        ButtonDisabledOpacity = t.ButtonDisabledOpacity,
+        ButtonHoverScale = t.ButtonHoverScale,
+        ButtonPressedScale = t.ButtonPressedScale,
+        ButtonAnimMs = t.ButtonAnimMs,
+        ButtonCornerRadius = t.ButtonCornerRadius,
 
         TintColorStart = t.TintColorStart,
         TintColorMiddle = t.TintColorMiddle,

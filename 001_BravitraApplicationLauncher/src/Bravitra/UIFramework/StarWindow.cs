@@ -121,7 +121,8 @@ namespace Bravitra.UIFramework
         /// <summary>
         /// On the UI thread the action runs inline and any exception is thrown straight to the
         /// caller. From another thread the action is queued, and its exception comes back through
-        /// the returned task instead.
+        /// the returned task instead. If the dispatcher refuses the work item (it has shut down),
+        /// the task is cancelled instead of hanging.
         /// </summary>
         protected Task RunOnUIAsync(Action action)
         {
@@ -132,11 +133,11 @@ namespace Bravitra.UIFramework
             }
 
             var tcs = new TaskCompletionSource();
-            DispatcherQueue.TryEnqueue(() =>
+            if (!DispatcherQueue.TryEnqueue(() =>
             {
                 try { action(); tcs.SetResult(); }
                 catch (Exception ex) { tcs.SetException(ex); }
-            });
+            })) tcs.SetCanceled();
             return tcs.Task;
         }
 
@@ -171,9 +172,11 @@ namespace Bravitra.UIFramework
 
         public void SetTint(Windows.UI.Color color, double opacity)
         {
-            // This replaces the theme gradient set in BuildRoot with a solid colour.
+            // This replaces the theme gradient set in BuildRoot with a solid colour, and moves the
+            // tint above the background layer so that an opaque background cannot hide it.
             _backgroundTint.Fill = new SolidColorBrush(color);
             _backgroundTint.Opacity = opacity;
+            _root.Children.Move((uint)_root.Children.IndexOf(_backgroundTint), 1);
         }
 
         protected void SetBackground(UIElement background)
@@ -189,7 +192,7 @@ namespace Bravitra.UIFramework
         private void BuildRoot()
         {
             // Children added later draw above earlier ones. The order is: tint, then background
-            // layer, then content host, then overlay.
+            // layer, then content host, then overlay. SetTint swaps tint and background layer.
             _root = new Grid {UseLayoutRounding = true };
             _root.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0, 0, 0));
 
@@ -279,10 +282,11 @@ namespace Bravitra.UIFramework
                 if (Theme.CenterOnLaunch)
                 {
                     var da = DisplayArea.GetFromWindowId(windowId, DisplayAreaFallback.Primary);
-                    // For example, a 1920-wide work area with a 1280-wide window gives x = (1920 -
-                    // 1280) / 2 = 320. The work area's own X and Y offsets are not added.
-                    int x = (da.WorkArea.Width - Theme.WindowWidth) / 2;
-                    int y = (da.WorkArea.Height - Theme.WindowHeight) / 2;
+                    // For example, a 1920-wide work area at X 0 with a 1280-wide window gives x =
+                    // (1920 - 1280) / 2 = 320. The work area's own X and Y offsets are added, so a
+                    // left or top taskbar is not covered.
+                    int x = da.WorkArea.X + (da.WorkArea.Width - Theme.WindowWidth) / 2;
+                    int y = da.WorkArea.Y + (da.WorkArea.Height - Theme.WindowHeight) / 2;
                     appWindow.Move(new PointInt32(x, y));
                 }
 
