@@ -1,3 +1,4 @@
+using System.Globalization;
 using Bravitra.Utilities.ConfigurationManager;
 
 namespace Bravitra.Tests;
@@ -64,6 +65,31 @@ public sealed class ConfigurationManagerTests : IDisposable
         var other = Launcher(extra: new ConfigurationEntry<bool>("JoinBeta", false));
         other.LoadFromFile();
         Assert.Equal((2, kept), (other.GetValue<int>(UpdatePolicy), other.GetValue<bool>("JoinBeta")));
+    }
+
+    [Theory]
+    [InlineData(SupportedFileTypes.XML)]
+    [InlineData(SupportedFileTypes.JSON)]
+    public void ADouble_SavedUnderACommaLocale_IsReadBackUnderADotLocale(SupportedFileTypes type)
+    {
+        ConfigurationManager Scale(double value)
+        {
+            var configs = new ConfigurationManager();
+            configs.SetFilePath(new SaveFileInfo { _currentFilepath = ConfigPath, _currentFileType = type });
+            configs.AddEntry("Scale", value);
+            return configs;
+        }
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Scale(1.5).SaveToFile();
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            var loaded = Scale(1);
+            loaded.LoadFromFile();
+            Assert.Equal(1.5, loaded.GetValue<double>("Scale"));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

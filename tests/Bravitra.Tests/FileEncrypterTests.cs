@@ -57,10 +57,10 @@ public sealed class FileEncrypterTests : IDisposable
     }
 
     [Fact]
-    public void Package_UnpacksToTheSameFilesWithTheirHashes()
+    public void Package_UnpacksSameNamedFilesToTheirFoldersWithTheirHashes()
     {
         var (pub, priv) = NewKeys();
-        string a = Write("data/bin/app.dll", "binary-ish"), b = Write("data/docs/readme.txt", "read me");
+        string a = Write("data/app/readme.txt", "app notes"), b = Write("data/docs/readme.txt", "read me");
         string package = Path.Combine(_folder, "out", "release.enc");
 
         _encrypter.PackageAndEncrypt([a, b], package, pub);
@@ -68,8 +68,8 @@ public sealed class FileEncrypterTests : IDisposable
 
         string dir = Path.Combine(_folder, "unpacked", name);
         Assert.Equal("release", name);
-        Assert.Equal(("binary-ish", "read me"), (File.ReadAllText(Path.Combine(dir, "app.dll")), File.ReadAllText(Path.Combine(dir, "readme.txt"))));
-        Assert.Equal(new[] { "bin/app.dll:" + _encrypter.ComputeFileHash(a), "docs/readme.txt:" + _encrypter.ComputeFileHash(b) },
+        Assert.Equal(("app notes", "read me"), (File.ReadAllText(Path.Combine(dir, "app", "readme.txt")), File.ReadAllText(Path.Combine(dir, "docs", "readme.txt"))));
+        Assert.Equal(new[] { "app/readme.txt:" + _encrypter.ComputeFileHash(a), "docs/readme.txt:" + _encrypter.ComputeFileHash(b) },
             File.ReadAllLines(Path.Combine(dir, "hashes.txt")));
         Assert.Equal(new[] { "release.enc" }, Directory.GetFileSystemEntries(Path.Combine(_folder, "out")).Select(Path.GetFileName));
     }

@@ -2,6 +2,7 @@ using System.Xml.Serialization;
 using System.Text.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -511,21 +512,23 @@ namespace Bravitra.Utilities.ConfigurationManager
         public object? Value { get; set; }
 
         /// <summary>
-        /// On write this is Value.ToString(). On read it is parsed according to Type, which is
-        /// declared earlier and so read first. Text that fails to parse leaves Value null.
+        /// On write this is Value in the invariant culture, so a file reads the same under any
+        /// locale. On read it is parsed according to Type, which is declared earlier and so read
+        /// first: numbers in the invariant culture, else in the current one that older files were
+        /// written in. Text that fails to parse leaves Value null.
         /// </summary>
         [XmlElement("Value")]
         public string XmlValue
         {
-            get => Value?.ToString() ?? "";
+            get => Convert.ToString(Value, CultureInfo.InvariantCulture) ?? "";
             set
             {
                 switch (Type)
                 {
                     case SupportedTypes.Bool: if (bool.TryParse(value, out var b)) Value = b; break;
-                    case SupportedTypes.Int: if (int.TryParse(value, out var i)) Value = i; break;
-                    case SupportedTypes.Float: if (float.TryParse(value, out var f)) Value = f; break;
-                    case SupportedTypes.Double: if (double.TryParse(value, out var d)) Value = d; break;
+                    case SupportedTypes.Int: if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) || int.TryParse(value, out i)) Value = i; break;
+                    case SupportedTypes.Float: if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) || float.TryParse(value, out f)) Value = f; break;
+                    case SupportedTypes.Double: if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || double.TryParse(value, out d)) Value = d; break;
                     case SupportedTypes.String: Value = value; break;
                     default: Value = value; break;
                 }

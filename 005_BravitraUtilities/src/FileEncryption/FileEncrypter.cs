@@ -340,8 +340,8 @@ namespace Bravitra.Utilities.FileEncryption
             string baseFolder = GetCommonBaseFolder(files);
             // 1. Create Manifest
             string manifestPath = CreateHashManifest(files, baseFolder, tempFolder);
-            // This adds the manifest path to the caller's list.
-            files.Add(manifestPath);
+            // The manifest is added to a copy, so the caller's list stays as given.
+            files = [.. files, manifestPath];
 
             // 2. Start ZIP with the files
             string zipPath = Path.Combine(tempFolder, Path.GetFileNameWithoutExtension(outputFileName) + ".zip");
@@ -350,10 +350,14 @@ namespace Bravitra.Utilities.FileEncryption
             {
                 foreach (var file in files)
                 {
-                    // Missing files are skipped. Entries are named by file name only, so
-                    // same-named files from different folders produce entries with the same name.
+                    // Missing files are skipped. Entries are named by the path relative to the base
+                    // folder, as the manifest records it, and the manifest by its own name at the
+                    // root, so a file of that name in the base folder itself is refused.
+                    string entryName = file == manifestPath ? Path.GetFileName(file) : Path.GetRelativePath(baseFolder, file).Replace("\\", "/");
+                    if (file != manifestPath && string.Equals(entryName, Path.GetFileName(manifestPath), StringComparison.OrdinalIgnoreCase))
+                        throw new ArgumentException($"'{file}' has the manifest's name.", nameof(files));
                     if (File.Exists(file))
-                        archive.CreateEntryFromFile(file, Path.GetFileName(file));
+                        archive.CreateEntryFromFile(file, entryName);
                 }
             }
 
@@ -417,14 +421,14 @@ namespace Bravitra.Utilities.FileEncryption
 
         private static string GetCommonBaseFolder(IEnumerable<string> files)
         {
-            // Example: C:\a\b\x.txt and C:\a\c\y.txt give C:\a. With one file, every segment
-            // matches, so the result is that file's own full path.
+            // Example: C:\a\b\x.txt and C:\a\c\y.txt give C:\a. With one file, the result is
+            // its folder.
             var paths = files.Select(p => Path.GetFullPath(p)).ToArray();
             if (paths.Length == 0)
                 return AppContext.BaseDirectory; // standardfallback
 
             // Ta den första filens mapp som referens
-            var roots = paths[0].TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
+            var roots = Path.GetDirectoryName(paths[0])!.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
 
             // Kolla vilka segment som matchar hos alla filer
             int sharedLength = roots.Length;
@@ -470,10 +474,10 @@ namespace Bravitra.Utilities.FileEncryption
 
             string dataPath = Directory.GetFiles(tempFolder, "*.data").FirstOrDefault();
             string keyPath = Directory.GetFiles(tempFolder, "*.key").FirstOrDefault();
-            // Returns null when either entry is absent. The temp folder is not deleted on this
-            // path.
+            // Returns null when either entry is absent, after deleting the temp folder.
             if (dataPath == null || keyPath == null)
             {   
+                Directory.Delete(tempFolder, true);
                 return null;
             }
 

@@ -34,8 +34,9 @@ namespace Bravitra.Utilities.Media
                 var buffer = new byte[stream.Length];
                 stream.Read(buffer, 0, buffer.Length);
                 writer.WriteBytes(buffer);
-                writer.StoreAsync().GetResults();
-                writer.FlushAsync().GetResults();
+                // Wait for each operation to finish: GetResults throws on one still running.
+                writer.StoreAsync().AsTask().GetAwaiter().GetResult();
+                writer.FlushAsync().AsTask().GetAwaiter().GetResult();
                 // Detaching keeps memStream usable after the writer is done with it.
                 writer.DetachStream();
                 // Rewind so SetSource decodes from the first byte, not from the end of what was
