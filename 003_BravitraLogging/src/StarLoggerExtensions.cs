@@ -10,9 +10,9 @@ public static class StarLoggerExtensions
     {
         var options = new StarLoggerOptions();
         configure(options);
-        // The provider is registered as an already-built instance, so options are read once, at
-        // registration time.
-        builder.Services.AddSingleton<ILoggerProvider>(new StarLoggerProvider(options));
+        // Options are read once, at registration time. The container builds the provider, so it
+        // also disposes it, and with it the file sink, when the host shuts down.
+        builder.Services.AddSingleton<ILoggerProvider>(_ => new StarLoggerProvider(options));
         return builder;
     }
 

@@ -4,6 +4,7 @@ using Bravitra.ApplicationLauncher;
 using Bravitra.Logging;
 using Bravitra.Logging.Configuration;
 using Bravitra.Logging.Shared;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace Bravitra.Tests;
@@ -71,6 +72,20 @@ public sealed class LoggingTests : IDisposable
     }
 
     [Fact]
+    public void AddStarLogger_ContainerDisposeWritesEveryQueuedLine()
+    {
+        using (var services = new ServiceCollection().AddLogging(b => b.AddStarLogger(o =>
+                   o.FileLogging = new FileLoggerOptions { LogDirectory = _folder, FileNamePrefix = Prefix, FileExtension = "txt" }))
+                   .BuildServiceProvider())
+        {
+            var logger = services.GetRequiredService<ILoggerFactory>().CreateLogger("Setup");
+            for (int i = 0; i < 500; i++) logger.LogInformation("line {Index}", i);
+        }
+
+        Assert.Equal(500, File.ReadAllLines(LivePath).Length);
+    }
+
+    [Fact]
     public void NewSession_ArchivesThePreviousLiveFileAndKeepsMaxRetainedFiles()
     {
         for (int session = 1; session <= 4; session++)
@@ -96,6 +111,19 @@ public sealed class LoggingTests : IDisposable
         Assert.Equal(40, AllLines().Length);
         if (rolling == RollingInterval.Session)
             Assert.All(files.Where(f => f != LivePath), f => Assert.StartsWith(Prefix + " ", Path.GetFileName(f)));
+    }
+
+    [Fact]
+    public void InfiniteRolling_KeepsOneFileAcrossSeconds()
+    {
+        using (var log = Launcher(rolling: RollingInterval.Infinite))
+        {
+            log.Info("first");
+            Thread.Sleep(1100);
+            log.Info("second");
+        }
+
+        Assert.Equal(2, File.ReadAllLines(Assert.Single(Directory.GetFiles(_folder))).Length);
     }
 
     [Fact]

@@ -73,8 +73,8 @@ internal class FileSink : IDisposable
         if (entry.Level < _options.MinimumLevel) return;
 
         // This only enqueues. Formatting and disk IO happen on the writer thread, so the caller
-        // never blocks on IO.
-        _messageQueue.Add(entry);
+        // never blocks on IO. An entry that races Dispose is dropped instead of throwing.
+        try { _messageQueue.Add(entry); } catch (InvalidOperationException) { }
     }
 
     private void ProcessQueue()
@@ -304,7 +304,7 @@ internal class FileSink : IDisposable
 
         _messageQueue.CompleteAdding();
         // The wait is limited to five seconds, so entries not yet written after that may be lost.
-        _writerThread.Join(TimeSpan.FromSeconds(5));
-        _messageQueue.Dispose();
+        // The queue is disposed only when the writer has ended; one still draining keeps using it.
+        if (_writerThread.Join(TimeSpan.FromSeconds(5))) _messageQueue.Dispose();
     }
 }
