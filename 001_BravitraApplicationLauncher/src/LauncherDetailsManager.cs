@@ -116,7 +116,7 @@ namespace Bravitra.ApplicationLauncher
                     Description = "Appinfo Validation",
                     Success = string.IsNullOrEmpty(kvp.Value) ? false : true,
                     Status = string.IsNullOrEmpty(kvp.Value) ? status : TestStatus.Success,
-                    Message = string.IsNullOrEmpty(kvp.Value) ? kvp.Key + " is NOT set." : kvp.Key + " is set to: " + kvp.Value,
+                    Message = string.IsNullOrEmpty(kvp.Value) ? kvp.Key + " is NOT set." : kvp.Key.StartsWith("ClientSecret") ? kvp.Key + " is set." : kvp.Key + " is set to: " + kvp.Value,
                     Type = TestType.Application
                 };
                 returnList.Add(item);
@@ -292,8 +292,8 @@ namespace Bravitra.ApplicationLauncher
             d.Add("LauncherUpdateCredentialsPath", LauncherUpdateCredentialsPath);
             d.Add("LauncherEULAQueryPath", LauncherEULAQueryPath);
             d.Add("LauncherDownloadPrefix", LauncherDownloadPathPrefix);
-            // Both client secrets go into the returned dictionary, and ValidateCoreAsync copies
-            // each value into a test message.
+            // Both client secrets go into the returned dictionary; ValidateCoreAsync reports only
+            // whether they are set, never their values.
             d.Add("ClientSecretDev", ClientSecretDev);
             d.Add("ClientSecretProd", ClientSecretProd);
             d.Add("ClientGatewayPath", ClientGatewayPath);

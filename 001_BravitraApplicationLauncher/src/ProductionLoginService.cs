@@ -19,12 +19,15 @@ namespace Bravitra.ApplicationLauncher
         private SoftwareService _softwareService = null;
         private StarConsole _console = null;
         private ProgressUpdate _progressUpdateUI = new ProgressUpdate();
+        private string _clientId = null;
 
         /// <summary>
-        /// Only SoftwareServices is used, to find the console. The other arguments are ignored.
+        /// The specifications give the client id (the main app's UUID) and SoftwareServices the
+        /// console. The backend is ignored.
         /// </summary>
         public ProductionLoginService(LauncherSpecifications launcherSpecifications, BackendConnectionService backend, SoftwareService SoftwareServices = null)
         {
+            _clientId = launcherSpecifications?.AppSpecs?.MainAPPUUID;
             _softwareService = SoftwareServices;
             if (_softwareService != null)
             {
@@ -75,7 +78,7 @@ namespace Bravitra.ApplicationLauncher
                 {
                     var parameters = new[]
                                     {
-                        new KeyValuePair<string, string>("client_id", "YOUR_CLIENT_ID"),
+                        new KeyValuePair<string, string>("client_id", _clientId),
                         new KeyValuePair<string, string>("username", username),
                         new KeyValuePair<string, string>("password", password),
                         new KeyValuePair<string, string>("grant_type", "password"),

@@ -25,8 +25,8 @@ public static class ReleaseChannelPolicy {
 	/// </summary>
 	public static bool CanInstallRelease(bool launcher, Version? candidate, Version? current, bool alreadyInstalled) =>
 		launcher ? NormalizePackageVersion(candidate) > NormalizePackageVersion(current) : !alreadyInstalled;
-	/// <summary>Normalizes omitted build and revision components before comparing package versions.</summary>
-	private static Version NormalizePackageVersion(Version version) =>
+	/// <summary>Normalizes omitted build and revision components before comparing package versions; null (none) compares lowest.</summary>
+	private static Version? NormalizePackageVersion(Version? version) => version is null ? null :
 		new Version(version.Major, version.Minor, Math.Max(0, version.Build), Math.Max(0, version.Revision));
 
 	public static bool CanUseNormalBeta(USERMODE maximumMode, bool loggedIn) => loggedIn && maximumMode == USERMODE.Beta;

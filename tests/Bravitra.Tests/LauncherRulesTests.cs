@@ -32,9 +32,11 @@ public class LauncherRulesTests
     [InlineData(true, "1.2.0.1", "1.2", false, true)]
     [InlineData(true, "1.2.0.0", "1.2", false, false)] // same version once build and revision are filled in
     [InlineData(true, "1.2", "1.2.0.1", false, false)]
+    [InlineData(true, "1.0", null, false, true)] // no current version recorded
+    [InlineData(true, null, "1.0", false, false)]
     [InlineData(false, "1.0", "2.0", false, true)]
     [InlineData(false, "2.0", "1.0", true, false)]
-    public void CanInstallRelease_LauncherNeedsNewerVersion_AppsNeedNoInstallation(bool launcher, string candidate, string current, bool installed, bool expected) =>
+    public void CanInstallRelease_LauncherNeedsNewerVersion_AppsNeedNoInstallation(bool launcher, string? candidate, string? current, bool installed, bool expected) =>
         Assert.Equal(expected, ReleaseChannelPolicy.CanInstallRelease(launcher, V(candidate), V(current), installed));
 
     [Theory]
