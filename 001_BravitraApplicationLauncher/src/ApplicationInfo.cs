@@ -237,8 +237,8 @@ namespace Bravitra.ApplicationLauncher
         }
 
         /// <summary>
-        /// This writes the same key as BuildModeStringMainAPP but leaves _buildModeMainApp
-        /// unchanged. Only BuildModeStringMainAPP parses the value.
+        /// Writes and parses the value through BuildModeStringMainAPP; a null or empty value is
+        /// ignored.
         /// </summary>
         public string MainAPPBuildModeString
         {
@@ -250,7 +250,7 @@ namespace Bravitra.ApplicationLauncher
             {
                 if (!string.IsNullOrEmpty(value))
                 {
-                    AppInfo[AppInfo_KEY_MainAppBuildMode] = value;
+                    BuildModeStringMainAPP = value;
                 }
             }
         }

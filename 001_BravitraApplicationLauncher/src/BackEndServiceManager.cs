@@ -486,6 +486,8 @@ namespace Bravitra.ApplicationLauncher
                         return result;
                     }
 
+                    result.AuthenticationStatus = AuthenticationStatus.Error;
+                    result.ErrorMessage = $"Authentication failed. Unrecognized server response. {response.StatusCode}";
                     return result; // unknown error payload
                 }
 
@@ -678,7 +680,7 @@ namespace Bravitra.ApplicationLauncher
                     if (eulaResult != null && Version.TryParse(eulaResult.version, out version) && !string.IsNullOrWhiteSpace(eulaResult.url))
                     {
                         latestEULAResult.Success = true;
-                        latestEULAResult.DownLoadableURL = $"{GetBaseURL(ServiceEnvironment.NA).TrimEnd('/')}/{DownloadPathPrefix}/{eulaResult.url.TrimStart('/')}";
+                        latestEULAResult.DownLoadableURL = $"{GetBaseURL(ServiceEnvironment.NA).TrimEnd('/')}/{DownloadPathPrefix.TrimStart('/')}/{eulaResult.url.TrimStart('/')}";
                         latestEULAResult.Version = version;
                         latestEULAResult.lastModified = eulaResult.lastModified;
                     }
@@ -999,8 +1001,13 @@ namespace Bravitra.ApplicationLauncher
                             updateResult.Message = "Update information fetched correctly";
                         }
                         updateResult.DownloadableURL = absoluteUrl;
-                        updateResult.IsRemoteSoftwareAvailable = true;
+                        updateResult.IsRemoteSoftwareAvailable = updateResult.UpdateResponse == RemoteUpdateResponse.REMOTE_VERSION_AVAILABLE;
 
+                    }
+                    else if (updateResult.LatestVersion != new Version(0, 0, 0))
+                    {
+                        updateResult.UpdateResponse = RemoteUpdateResponse.DATA_ERROR;
+                        updateResult.Message = "No download URL provided by server.";
                     }
 
 
@@ -1064,7 +1071,7 @@ namespace Bravitra.ApplicationLauncher
                     updateResult.Size = mdDTO.size;
                     updateResult.DownloadableURL = absoluteUrl;
                     updateResult.ReleaseNotes = mdDTO.releaseNotes ?? string.Empty;
-                    updateResult.IsRemoteSoftwareAvailable = true;
+                    updateResult.IsRemoteSoftwareAvailable = updateResult.Success;
                 }
 
                 if (!silent)

@@ -16,7 +16,6 @@ internal static class DiagnosticAuthorization
     // The sign-in succeeds before the mode is known, so a non-Developer session must be undone
     // below.
     var result = await login.SignInAsync(specification.loginName, specification.loginPassword, silent: true);
-    ct.ThrowIfCancellationRequested();
     if (result.Status != LoginFlowStatus.Success)
       throw new UnauthorizedAccessException(result.Status switch
       {
@@ -35,5 +34,6 @@ internal static class DiagnosticAuthorization
       throw new UnauthorizedAccessException(
         "Diagnostics access denied: a verified Developer account is required. Beta and Standard accounts cannot run diagnostics.");
     }
+    ct.ThrowIfCancellationRequested();
   }
 }

@@ -129,9 +129,9 @@ namespace Bravitra.ApplicationLauncher
                 {
                     ClassName = GetType().Name,
                     Description = "Launcher Validation",
-                    Success = h.Version.Major > 0 ? true : false,
-                    Status = h.Version.Major == 0 && h.Version.Minor == 00 && h.Version.Build == 0 ? TestStatus.Failed : TestStatus.Success,
-                    Message = h.Version.Major == 0 && h.Version.Minor == 00 && h.Version.Build == 0 ? $"Install history entry has invalid version: Version={h.Version}, BuildMode={h.BuildMode}, InstalledUtc={h.InstalledUtc}" : $"Found install history entry: Version={h.Version}, BuildMode={h.BuildMode}, InstalledUtc={h.InstalledUtc}",
+                    Success = h.Version.Major > 0 || h.Version.Minor > 0 || h.Version.Build > 0,
+                    Status = h.Version.Major == 0 && h.Version.Minor == 00 && h.Version.Build <= 0 ? TestStatus.Failed : TestStatus.Success,
+                    Message = h.Version.Major == 0 && h.Version.Minor == 00 && h.Version.Build <= 0 ? $"Install history entry has invalid version: Version={h.Version}, BuildMode={h.BuildMode}, InstalledUtc={h.InstalledUtc}" : $"Found install history entry: Version={h.Version}, BuildMode={h.BuildMode}, InstalledUtc={h.InstalledUtc}",
                     Type = TestType.Application
                 };
                 returnList.Add(item);

@@ -462,9 +462,9 @@ public class MainAppDetailManager : ServiceManager, IDependsOn<FileSystemManager
     // Accepts the same formatted string returned by GetAvailableVersionStrings
     public bool SetSelectedVersionByString(string versionString)
     {
-        // The string must match "{Version} {BuildMode}" exactly; the " *" that
-        // GetAvailableVersionStrings adds for the current version will not match here.
-        var version = availableVersions.FirstOrDefault(v => $"{v.Version} {v.BuildMode.ToString()}" == versionString);
+        // The string must match "{Version} {BuildMode}"; the " *" that GetAvailableVersionStrings
+        // adds for the current version is dropped first.
+        var version = availableVersions.FirstOrDefault(v => $"{v.Version} {v.BuildMode.ToString()}" == versionString?.TrimEnd(' ', '*'));
         // An unknown or disallowed version leaves the existing selection unchanged.
         if (version != null && IsVersionAllowed(version))
         {
