@@ -163,7 +163,7 @@ namespace Bravitra.ApplicationLauncher.UI
                     {
                         // Exit cleanup runs before the window goes away. Any failure is swallowed
                         // so the finally block always reaches CloseWindow.
-                        if (_onUserExit != null) await Task.WhenAll(Array.ConvertAll(_onUserExit.GetInvocationList(), exit => ((Func<string, string, Task>)exit)("User clicked close", "TitleBar")));
+                        await RunUserExitAsync("TitleBar");
                     }
                     catch { /* cleanup failed; close regardless */ }
                     finally
@@ -432,7 +432,7 @@ namespace Bravitra.ApplicationLauncher.UI
 
                 try
                 {
-                    if (_onUserExit != null) await Task.WhenAll(Array.ConvertAll(_onUserExit.GetInvocationList(), exit => ((Func<string, string, Task>)exit)("User clicked close", "")));
+                    await RunUserExitAsync("");
                 }
                 catch { /* cleanup failed; close regardless */ }
                 finally
@@ -842,6 +842,9 @@ namespace Bravitra.ApplicationLauncher.UI
             // one of them before the window closes.
             _onUserExit += AttemptCallback;
         }
+
+        private Task RunUserExitAsync(string source) => _onUserExit == null ? Task.CompletedTask :
+            Task.WhenAll(Array.ConvertAll(_onUserExit.GetInvocationList(), exit => ((Func<string, string, Task>)exit)("User clicked close", source)));
 
         public Task UponStartingMainApplication()
         {
