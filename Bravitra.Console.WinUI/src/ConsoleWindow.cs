@@ -275,8 +275,6 @@ public sealed class ConsoleWindow : Window
 
 		// Runs go straight into the one paragraph, so a whole segment list always becomes a single
 		// block and counts as one line against MaxLines.
-		var currentRun = paragraph;
-
 		foreach (var seg in segments)
 		{
 			var text = seg.text ?? string.Empty;
@@ -284,7 +282,7 @@ public sealed class ConsoleWindow : Window
 
 			// If color is transparent, use default LightGray
 			var brushColor = color.A == 0 ? Microsoft.UI.Colors.LightGray : color;
-			currentRun.Inlines.Add(new Run
+			paragraph.Inlines.Add(new Run
 			{
 				Text = text,
 				Foreground = new SolidColorBrush(brushColor),
