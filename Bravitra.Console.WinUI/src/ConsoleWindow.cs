@@ -45,7 +45,7 @@ public sealed class ConsoleWindow : Window
 		_dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
 		_iconFile = iconFile;
 
-		Activated += (a, c) => FocusInput();
+		Activated += (s, e) => FocusInput();
 		SizeChanged += (s, e) => ScrollToBottom();
 		Closed += (s, e) => _console?.NotifyWindowClosed();
 
