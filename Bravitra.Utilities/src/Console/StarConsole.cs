@@ -458,7 +458,7 @@ namespace Bravitra.Utilities.Console
         // -------------------------------
         // Console window creation / close
         // -------------------------------
-        private ConsoleWindow2? _consoleWindow;
+        private ConsoleWindow? _consoleWindow;
 
         public void NotifyWindowClosed()
         {
@@ -495,7 +495,7 @@ namespace Bravitra.Utilities.Console
                     _consoleWindow = null;
                 }
 
-                _consoleWindow = new ConsoleWindow2(MainAppName, IconFile);
+                _consoleWindow = new ConsoleWindow(MainAppName, IconFile);
                 _consoleWindow.SetConsole(this);
 
                 if (LastPosition.Height != 0 || LastPosition.Width != 0)

@@ -54,7 +54,7 @@ namespace Bravitra.Utilities.Console
     /// Console window: colored output capped at MaxLines, and one input line whose prompt prefix
     /// cannot be edited or selected into.
     /// </summary>
-    public sealed class ConsoleWindow2 : Window
+    public sealed class ConsoleWindow : Window
     {
         [DllImport("user32.dll")]
         private static extern nint GetForegroundWindow();
@@ -87,7 +87,7 @@ namespace Bravitra.Utilities.Console
         private int PromptLength => _currentPrompt?.Length ?? 0;
 
 
-        public ConsoleWindow2(string appName = "", string IconFile = null)
+        public ConsoleWindow(string appName = "", string IconFile = null)
         {
             AppName = appName;
             // Captured from the constructing thread, which must own a dispatcher queue, or this is
