@@ -271,7 +271,7 @@ namespace Bravitra.Utilities.Console
         public void AddNewLine(List<(string text, Windows.UI.Color color)> segments)
         {
             // Create the TextBlock as a "line"
-            var line2 = new RichTextBlock
+            var line = new RichTextBlock
             {
                 FontFamily = new FontFamily("Consolas"),
                 FontSize = 14,
@@ -294,14 +294,14 @@ namespace Bravitra.Utilities.Console
                 });
             }
 
-            line2.Blocks.Add(paragraph);
+            line.Blocks.Add(paragraph);
 
 
             // Add to StackPanel, respecting MaxLines
             if (OutputStack.Children.Count >= MaxLines)
                 OutputStack.Children.RemoveAt(0);
 
-            OutputStack.Children.Add(line2);
+            OutputStack.Children.Add(line);
             ScrollToBottom();
         }
 
