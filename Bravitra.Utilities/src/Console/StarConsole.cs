@@ -70,14 +70,14 @@ namespace Bravitra.Utilities.Console
         public struct COMMAND_COMPILATION
         {
             public string compile_msg;
-            public List<COMMAND_STRUCT> cOMMANDs;
+            public List<COMMAND_STRUCT> commands;
             public bool compile;
 
             public COMMAND_COMPILATION()
             {
                 compile_msg = "";
                 compile = false;
-                cOMMANDs = new List<COMMAND_STRUCT>();
+                commands = new List<COMMAND_STRUCT>();
             }
         }
         /// <summary>
@@ -553,7 +553,7 @@ namespace Bravitra.Utilities.Console
                 SetBusy(true, "Executing... Press ESC to interrupt or close.");
                 try
                 {
-                    await ExecuteCommandList(comp.cOMMANDs);
+                    await ExecuteCommandList(comp.commands);
                 }
                 finally
                 {
@@ -654,7 +654,7 @@ namespace Bravitra.Utilities.Console
                             COMMAND_STRUCT cmd_struct = c.ParseCommandLine(expanded, null);
                             if (cmd_struct.Parsing == CommandParsing.OK)
                             {
-                                cmds.cOMMANDs.Add(cmd_struct);
+                                cmds.commands.Add(cmd_struct);
                                 cmds.compile = true;
                             }
                             else
@@ -701,7 +701,7 @@ namespace Bravitra.Utilities.Console
                             {
                                 case CommandParsing.OK:
                                     ExpandVariablesInParsedCommand(cmd_struct);
-                                    cmds.cOMMANDs.Add(cmd_struct);
+                                    cmds.commands.Add(cmd_struct);
                                     cmds.compile = true;
                                     break;
                                 case CommandParsing.PARAMTER_ARGUMENT_ERROR:
