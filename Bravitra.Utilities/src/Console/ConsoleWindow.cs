@@ -54,7 +54,7 @@ namespace Bravitra.Utilities.Console
     /// Console window: colored output capped at MaxLines, and one input line whose prompt prefix
     /// cannot be edited or selected into.
     /// </summary>
-    public sealed class ConsoleWindow2 : Window
+    public sealed class ConsoleWindow : Window
     {
         [DllImport("user32.dll")]
         private static extern nint GetForegroundWindow();
@@ -87,7 +87,7 @@ namespace Bravitra.Utilities.Console
         private int PromptLength => _currentPrompt?.Length ?? 0;
 
 
-        public ConsoleWindow2(string appName = "", string IconFile = null)
+        public ConsoleWindow(string appName = "", string IconFile = null)
         {
             AppName = appName;
             // Captured from the constructing thread, which must own a dispatcher queue, or this is
@@ -271,7 +271,7 @@ namespace Bravitra.Utilities.Console
         public void AddNewLine(List<(string text, Windows.UI.Color color)> segments)
         {
             // Create the TextBlock as a "line"
-            var line2 = new RichTextBlock
+            var line = new RichTextBlock
             {
                 FontFamily = new FontFamily("Consolas"),
                 FontSize = 14,
@@ -294,14 +294,14 @@ namespace Bravitra.Utilities.Console
                 });
             }
 
-            line2.Blocks.Add(paragraph);
+            line.Blocks.Add(paragraph);
 
 
             // Add to StackPanel, respecting MaxLines
             if (OutputStack.Children.Count >= MaxLines)
                 OutputStack.Children.RemoveAt(0);
 
-            OutputStack.Children.Add(line2);
+            OutputStack.Children.Add(line);
             ScrollToBottom();
         }
 
