@@ -349,7 +349,7 @@ namespace Bravitra.ApplicationLauncher
 
             var oldEnv = Environment;
             Environment = env;
-            Require<SessionHistory>().Record("EnvironmentChanged", $"Environment changed from {oldEnv} to {Environment}.");
+            Require<SessionHistory>().Record(SessionHistory.EnvironmentChanged, $"Environment changed from {oldEnv} to {Environment}.");
             _loggingManager.Info($"BackEndServiceManager environment set to: {Environment}");
         }
 

@@ -369,7 +369,7 @@ namespace Bravitra.ApplicationLauncher
                         // process; if start fails, the catch below logs the error and the launcher
                         // keeps running.
                         _engine.GetRequiredSoftwareService<SessionHistory>()
-                            .Record("LauncherUpdateStarted", "Launcher installer started; restart requested.");
+                            .Record(SessionHistory.LauncherUpdateStarted, "Launcher installer started; restart requested.");
                         _loggingManager.Append("Installer script started. Exiting current process to allow installation.", AppendStatus.OK);
                         
                         // We started the installer, and we expect the installer to close the running Launcher
@@ -757,7 +757,7 @@ namespace Bravitra.ApplicationLauncher
             StatusReportOptions options;
             if(!StatusReportOptions.TryParse(cmd.Parameters,cmd.Args,out options))
             {
-                _loggingManager.Clean("Usage: status [-packages true|false] [-history true|false]",ConsoleColor.Magenta);
+                _loggingManager.Clean(StatusReportOptions.Usage,ConsoleColor.Magenta);
                 return;
             }
             await PrintStatusAsync(options);
@@ -776,9 +776,8 @@ namespace Bravitra.ApplicationLauncher
             string currentPath=await Task.Run(()=>_fileManager.GetLogFilePath());
             string[] paths=await Task.Run(()=>sessions.GetLogPaths(currentPath,all));
             _loggingManager.Clean($"=== Previous launcher logs: {paths.Length} (newest first; current excluded) ===",ConsoleColor.Magenta);
-            // The limit of 20 is hard-coded in this message; the actual count comes from
-            // GetLogPaths.
-            if(!all)_loggingManager.Clean($"Limited to the {20} most recent logs. Use sessions -all to include all previous logs.");
+            // GetLogPaths applies the same limit when all is not set.
+            if(!all)_loggingManager.Clean($"Limited to the {SessionHistory.DefaultLogLimit} most recent logs. Use sessions -all to include all previous logs.");
             _loggingManager.Clean("Timestamps are as recorded in the source logs. Legacy summaries are best-effort.");
             var reports=new List<SessionHistory.LogSummary>();
             for(int index=0; index<paths.Length; index++)

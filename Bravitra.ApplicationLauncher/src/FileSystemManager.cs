@@ -196,7 +196,7 @@ namespace Bravitra.ApplicationLauncher
 
 
         public string GetLogFilePath()
-            => DiagnosticFileChecks.FindActiveLog(GetFolderPath("LOGS"), message => _loggingManager.Info("Launcher.LogVerification", message, null, "GetLogFilePath", false));
+            => DiagnosticFileChecks.FindActiveLog(GetFolderPath("LOGS"), message => _loggingManager.Info(DiagnosticFileChecks.LogProbeCategory, message, null, "GetLogFilePath", false));
 
 
 

@@ -165,7 +165,7 @@ namespace Bravitra.ApplicationLauncher
 
             var sessions = new SessionHistory(logFolder, _launcherManager.MainAppName + " Launcher log", message => _loggingManager.Info(message));
             _softwareService.RegisterService<SessionHistory>(sessions);
-            sessions.Record("LauncherStarted", $"Launcher {_launcherManager.version} {_launcherManager.buildMode} started.");
+            sessions.Record(SessionHistory.LauncherStarted, $"Launcher {_launcherManager.version} {_launcherManager.buildMode} started.");
 
             //2) Create login manager (needs filesystem manager first)
             _loginManager = new(this);
@@ -361,7 +361,7 @@ namespace Bravitra.ApplicationLauncher
         private async Task EnterDeveloperModeAsync()
         {
             _userManager!.OpenModeSelection();
-            GetRequiredSoftwareService<SessionHistory>().Record("DeveloperSettingsEntered", "F5 mode settings opened.");
+            GetRequiredSoftwareService<SessionHistory>().Record(SessionHistory.DeveloperSettingsEntered, "F5 mode settings opened.");
             _loggingManager?.Info("F5 mode settings opened. Log in to select authorized modes and check available releases.");
             await _window.ShowWindow(CurrentExecutionState.DEVELOPER_SETTINGS);
         }
@@ -1452,7 +1452,7 @@ namespace Bravitra.ApplicationLauncher
                 // The Process object is disposed straight away. The installer keeps running on its
                 // own after that.
                 using var installer = Process.Start(lupdateProcess);
-                if (installer != null) GetRequiredSoftwareService<SessionHistory>().Record("LauncherUpdateStarted", "Launcher installer started; restart requested.");
+                if (installer != null) GetRequiredSoftwareService<SessionHistory>().Record(SessionHistory.LauncherUpdateStarted, "Launcher installer started; restart requested.");
             }
         }
         
