@@ -818,9 +818,7 @@ namespace Bravitra.ApplicationLauncher
             await _window.ShowWindow(CurrentExecutionState.DEVELOPER_SETTINGS);
             
             // Block until user continues
-            var devres = await _developerCompletionSource.Task;
-
-            return devres;
+            return await _developerCompletionSource.Task;
         }
 
         /// <summary>
@@ -1339,7 +1337,7 @@ namespace Bravitra.ApplicationLauncher
             }
         }
 
-        private async Task HandleUserExitAsync(string str1, string str2)
+        private async Task HandleUserExitAsync(string reason, string source)
         {
             _consoleOutput?.Detach();
             _cts.Cancel();
@@ -1567,24 +1565,24 @@ namespace Bravitra.ApplicationLauncher
         /// </summary>
         private string AppUserModelId()
         {
-            var launchAppId = "";
-            var appName = "";
+            var familyName = "";
+            var applicationId = "";
             Package? package = null;
             try { package = Package.Current; }
             catch { }
 
             if (package != null)
             {
-                launchAppId = package.Id.FamilyName;
+                familyName = package.Id.FamilyName;
                 var manifest = Path.Combine(package.InstalledLocation.Path, "AppxManifest.xml");
                 // Reading the manifest can throw. In this file the only caller is
                 // BuildPipeInjectionString, which catches the exception and falls back to "{}".
                 var xdoc = XDocument.Load(manifest);
                 var root = xdoc.Root ?? throw new InvalidDataException("Application manifest has no root element.");
                 var uap = root.GetDefaultNamespace();
-                appName = root.Element(uap + "Applications")?.Element(uap + "Application")?.Attribute("Id")?.Value ?? "App";
+                applicationId = root.Element(uap + "Applications")?.Element(uap + "Application")?.Attribute("Id")?.Value ?? "App";
                 
-                return launchAppId + "!" + appName;
+                return familyName + "!" + applicationId;
             }
             else
                 return "Debug package!App";
