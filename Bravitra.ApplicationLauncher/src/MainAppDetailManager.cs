@@ -169,8 +169,7 @@ public class MainAppDetailManager : ServiceManager, IDependsOn<FileSystemManager
             var json = await File.ReadAllTextAsync(path).ConfigureAwait(false);
             // A literal null in the file gives an empty list; unreadable or malformed JSON is also
             // read as an empty ledger, so the next write replaces it.
-            var rows = JsonSerializer.Deserialize<List<InstallRow>>(json) ?? new List<InstallRow>();
-            return rows;
+            return JsonSerializer.Deserialize<List<InstallRow>>(json) ?? new List<InstallRow>();
         }
         catch { return new List<InstallRow>(); }
     }
@@ -545,8 +544,7 @@ public class MainAppDetailManager : ServiceManager, IDependsOn<FileSystemManager
 
     public bool isMainAppInstalled()
     {
-        var currentExecutable = GetCurrentMainApp();
-        return currentExecutable != null;
+        return GetCurrentMainApp() != null;
     }
 
     public BuildMode? GetCurrentMainAppBuildMode()
@@ -646,8 +644,8 @@ public class MainAppDetailManager : ServiceManager, IDependsOn<FileSystemManager
     private void retreiveCurrentVersion()
     {
         // Read current install marker from BIN folder (if present)
-        var currentTxtPath = Path.Combine(currentBinFolder, "BravitraAppManifest.xml"); // we expect tags in app manifest etc.
-        var parsed = ParseXML(currentTxtPath);
+        var manifestPath = Path.Combine(currentBinFolder, "BravitraAppManifest.xml"); // we expect tags in app manifest etc.
+        var parsed = ParseXML(manifestPath);
         if (parsed != null)
         {
             parsed.isCurrentVersion = true;
