@@ -261,27 +261,27 @@ namespace Bravitra.ApplicationLauncher
             if (packaged && !OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041))
                 throw new IOException("Persistent packaged user data requires Windows 10 version 2004 or later.");
             var local = UserDataStorage.GetLocalAppDataPath();
-            var relativeUserData = UserDataStorage.GetUserDataPath(local, _mainAppName);
+            var userData = UserDataStorage.GetUserDataPath(local, _mainAppName);
             var packageLocal = packaged ? global::Windows.Storage.ApplicationData.Current.LocalFolder.Path : null;
-            var user = packageLocal is not null ? Path.Combine(packageLocal, _mainAppName) : relativeUserData;
+            var appData = packageLocal is not null ? Path.Combine(packageLocal, _mainAppName) : userData;
             // Legacy locations are derived from the same roots, including the packaged folder, so
             // migration can find earlier copies.
             _legacyUserDataPaths = UserDataStorage.GetLegacyUserDataPaths(local, _mainAppName, packageLocal);
 
-            FolderPaths["APPDATA"] = user;
-            FolderPaths["USERDATA"] = relativeUserData;
+            FolderPaths["APPDATA"] = appData;
+            FolderPaths["USERDATA"] = userData;
 
             // Configs, logs, scripts, licences and install records follow USERDATA; temp, updates
             // and binaries follow APPDATA.
             FolderPaths["CONFIGS"] = Path.Combine(FolderPaths["USERDATA"], "Configs");
-            FolderPaths["TEMP"] = Path.Combine(user, "Temp");
-            FolderPaths["UPDATES"] = Path.Combine(user, "Updates");
+            FolderPaths["TEMP"] = Path.Combine(appData, "Temp");
+            FolderPaths["UPDATES"] = Path.Combine(appData, "Updates");
             FolderPaths["UPDATES_LAUNCHER"] = Path.Combine(FolderPaths["UPDATES"], "Launcher Updates");
             FolderPaths["UPDATES_MAINAPP"] = Path.Combine(FolderPaths["UPDATES"], _mainAppName ?? "");
             FolderPaths["LOGS"] = Path.Combine(FolderPaths["USERDATA"], "Logs");
             FolderPaths["SCRIPTS"] = Path.Combine(FolderPaths["USERDATA"], "Scripts");
-            FolderPaths["MAINAPP"] = Path.Combine(user, "bin");
-            FolderPaths["MAINAPP_OLD"] = Path.Combine(user, "old");
+            FolderPaths["MAINAPP"] = Path.Combine(appData, "bin");
+            FolderPaths["MAINAPP_OLD"] = Path.Combine(appData, "old");
             FolderPaths["LICENSE"] = Path.Combine(FolderPaths["USERDATA"], "Licenses");
             FolderPaths["EULA"] = Path.Combine(FolderPaths["LICENSE"], "eula");
             FolderPaths["Install"] = Path.Combine(FolderPaths["USERDATA"], "Install");
