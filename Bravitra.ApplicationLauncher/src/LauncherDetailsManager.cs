@@ -489,12 +489,12 @@ namespace Bravitra.ApplicationLauncher
                     // primaryFlagIndex stays -1 when no monitor reports IsPrimary, and indexing
                     // the list with -1 throws; the same holds for the other two cases. With 150%
                     // scaling: 1400 / 1.5 * 1.5 = 1400 wide and 800 / 1.5 * 1.5 = 800 high.
-                    OS_Scaling = (double)AllMonitors[primaryFlagIndex].ScalePercent / 100.0;
+                    OS_Scaling = AllMonitors[primaryFlagIndex].ScalePercent / 100.0;
                     // The cast truncates rather than rounds. At 100% scaling, 1400 / 1.5 = 933.33
                     // becomes 933 and 800 / 1.5 = 533.33 becomes 533.
                     _finalWidth = (int)((ImageOriginalWidth / ImageDownSamplingFactor) * OS_Scaling);
                     _finalHeight = (int)((ImageOriginalHeight / ImageDownSamplingFactor) * OS_Scaling);
-                    _uiTheme.HeroImage.Source = (ImageSource)LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Assets.Embedded.SplashScreenLauncher.png");
+                    _uiTheme.HeroImage.Source = LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Assets.Embedded.SplashScreenLauncher.png");
                     _uiTheme.ContentAreaFraction = 0.45;
                     _uiTheme.windowTheme =
                         new StarTheme()
@@ -524,10 +524,10 @@ namespace Bravitra.ApplicationLauncher
                     ImageOriginalWidth = 1400;
                     ImageOriginalHeight = 800;
                     ImageDownSamplingFactor = 1.5;
-                    OS_Scaling = (double)AllMonitors[primaryFlagIndex].ScalePercent / 100.0;
+                    OS_Scaling = AllMonitors[primaryFlagIndex].ScalePercent / 100.0;
                     _finalWidth = (int)((ImageOriginalWidth / ImageDownSamplingFactor) * OS_Scaling);
                     _finalHeight = (int)((ImageOriginalHeight / ImageDownSamplingFactor) * OS_Scaling);
-                    _uiTheme.HeroImage.Source = (ImageSource)LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Assets.Embedded.SplashScreenLauncher.png");
+                    _uiTheme.HeroImage.Source = LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Assets.Embedded.SplashScreenLauncher.png");
                     _uiTheme.ContentAreaFraction = 0.45;
                     _uiTheme.windowTheme =
                         new StarTheme()
@@ -557,12 +557,12 @@ namespace Bravitra.ApplicationLauncher
                     ImageOriginalWidth = 1400;
                     ImageOriginalHeight = 800;
                     ImageDownSamplingFactor = 1.5;
-                    OS_Scaling = (double)AllMonitors[primaryFlagIndex].ScalePercent / 100.0;
+                    OS_Scaling = AllMonitors[primaryFlagIndex].ScalePercent / 100.0;
                     _finalWidth = (int)((ImageOriginalWidth / ImageDownSamplingFactor) * OS_Scaling);
                     _finalHeight = (int)((ImageOriginalHeight / ImageDownSamplingFactor) * OS_Scaling);
-                    _uiTheme.HeroImage.Source = (ImageSource)LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Resources.ANLIVA-DBS-Splash.png");
-                    _uiTheme.CompanyLogoImage.Source = (ImageSource)LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Resources.image_bravitra_logo_2.png");
-                    _uiTheme.ProductLogoImage.Source = (ImageSource)LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Resources.image_PSI_logo_3.png");
+                    _uiTheme.HeroImage.Source = LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Resources.ANLIVA-DBS-Splash.png");
+                    _uiTheme.CompanyLogoImage.Source = LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Resources.image_bravitra_logo_2.png");
+                    _uiTheme.ProductLogoImage.Source = LauncherEngine.LoadEmbeddedImage("Bravitra.ApplicationLauncher.Resources.image_PSI_logo_3.png");
                     _uiTheme.ContentAreaFraction = 0.45;
                     _uiTheme.windowTheme =
                         new StarTheme()
