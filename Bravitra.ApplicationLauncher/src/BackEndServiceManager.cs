@@ -151,9 +151,8 @@ namespace Bravitra.ApplicationLauncher
                 URLs.Add(($"{url.Key} : Prod cluster", finalURLProd));
             }
 
-            string downloadRelativeURL = DiagnosticDownloadPath;
-            string downloadURLDev = GetFinalURL(downloadRelativeURL, true, ServiceEnvironment.DEV);
-            string downloadURLProd = GetFinalURL(downloadRelativeURL, true, ServiceEnvironment.PROD);
+            string downloadURLDev = GetFinalURL(DiagnosticDownloadPath, true, ServiceEnvironment.DEV);
+            string downloadURLProd = GetFinalURL(DiagnosticDownloadPath, true, ServiceEnvironment.PROD);
             URLs.Add(($"Download URL : Dev cluster", downloadURLDev));
             URLs.Add(($"Download URL : Prod cluster", downloadURLProd));
             foreach (var url in URLs)
@@ -557,7 +556,6 @@ namespace Bravitra.ApplicationLauncher
             try
             {
                 using var client = new HttpClient();
-                string ClientID = _launcherManager.MainAppUUID;
 
                 var payload = new
                 {
@@ -899,7 +897,7 @@ namespace Bravitra.ApplicationLauncher
                 using var http_response = await httpClient.SendAsync(httpRequest, ct).ConfigureAwait(false);
                 if (!silent)
                 {
-                    _loggingManager.Info($"{"BackendManager"}: Remote server HTTP status code to latest software update info: {http_response.StatusCode}");
+                    _loggingManager.Info($"BackendManager: Remote server HTTP status code to latest software update info: {http_response.StatusCode}");
                 }
                 var payload = await http_response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 
