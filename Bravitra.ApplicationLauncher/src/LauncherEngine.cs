@@ -165,7 +165,7 @@ namespace Bravitra.ApplicationLauncher
 
             var sessions = new SessionHistory(logFolder, _launcherManager.MainAppName + " Launcher log", message => _loggingManager.Info(message));
             _softwareService.RegisterService<SessionHistory>(sessions);
-            sessions.Record("LauncherStarted", $"Launcher {_launcherManager.version} {_launcherManager.buildMode} started.");
+            sessions.Record(SessionHistory.LauncherStarted, $"Launcher {_launcherManager.version} {_launcherManager.buildMode} started.");
 
             //2) Create login manager (needs filesystem manager first)
             _loginManager = new(this);
@@ -361,7 +361,7 @@ namespace Bravitra.ApplicationLauncher
         private async Task EnterDeveloperModeAsync()
         {
             _userManager!.OpenModeSelection();
-            GetRequiredSoftwareService<SessionHistory>().Record("DeveloperSettingsEntered", "F5 mode settings opened.");
+            GetRequiredSoftwareService<SessionHistory>().Record(SessionHistory.DeveloperSettingsEntered, "F5 mode settings opened.");
             _loggingManager?.Info("F5 mode settings opened. Log in to select authorized modes and check available releases.");
             await _window.ShowWindow(CurrentExecutionState.DEVELOPER_SETTINGS);
         }
@@ -818,9 +818,7 @@ namespace Bravitra.ApplicationLauncher
             await _window.ShowWindow(CurrentExecutionState.DEVELOPER_SETTINGS);
             
             // Block until user continues
-            var devres = await _developerCompletionSource.Task;
-
-            return devres;
+            return await _developerCompletionSource.Task;
         }
 
         /// <summary>
@@ -1339,7 +1337,7 @@ namespace Bravitra.ApplicationLauncher
             }
         }
 
-        private async Task HandleUserExitAsync(string str1, string str2)
+        private async Task HandleUserExitAsync(string reason, string source)
         {
             _consoleOutput?.Detach();
             _cts.Cancel();
@@ -1452,7 +1450,7 @@ namespace Bravitra.ApplicationLauncher
                 // The Process object is disposed straight away. The installer keeps running on its
                 // own after that.
                 using var installer = Process.Start(lupdateProcess);
-                if (installer != null) GetRequiredSoftwareService<SessionHistory>().Record("LauncherUpdateStarted", "Launcher installer started; restart requested.");
+                if (installer != null) GetRequiredSoftwareService<SessionHistory>().Record(SessionHistory.LauncherUpdateStarted, "Launcher installer started; restart requested.");
             }
         }
         
@@ -1567,24 +1565,24 @@ namespace Bravitra.ApplicationLauncher
         /// </summary>
         private string AppUserModelId()
         {
-            var launchAppId = "";
-            var appName = "";
+            var familyName = "";
+            var applicationId = "";
             Package? package = null;
             try { package = Package.Current; }
             catch { }
 
             if (package != null)
             {
-                launchAppId = package.Id.FamilyName;
+                familyName = package.Id.FamilyName;
                 var manifest = Path.Combine(package.InstalledLocation.Path, "AppxManifest.xml");
                 // Reading the manifest can throw. In this file the only caller is
                 // BuildPipeInjectionString, which catches the exception and falls back to "{}".
                 var xdoc = XDocument.Load(manifest);
                 var root = xdoc.Root ?? throw new InvalidDataException("Application manifest has no root element.");
                 var uap = root.GetDefaultNamespace();
-                appName = root.Element(uap + "Applications")?.Element(uap + "Application")?.Attribute("Id")?.Value ?? "App";
+                applicationId = root.Element(uap + "Applications")?.Element(uap + "Application")?.Attribute("Id")?.Value ?? "App";
                 
-                return launchAppId + "!" + appName;
+                return familyName + "!" + applicationId;
             }
             else
                 return "Debug package!App";
