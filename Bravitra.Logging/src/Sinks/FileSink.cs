@@ -241,8 +241,8 @@ internal class FileSink : IDisposable
         
         if (!File.Exists(sourcePath)) return;
 
-        string creationTimeStr = File.GetLastWriteTime(sourcePath).ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture);
-        string archiveName = $"{_options.FileNamePrefix} {creationTimeStr}";
+        string lastWriteTimeStr = File.GetLastWriteTime(sourcePath).ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture);
+        string archiveName = $"{_options.FileNamePrefix} {lastWriteTimeStr}";
         string ext = GetFileExtension();
         string destPath = Path.Combine(_options.LogDirectory, $"{archiveName}.{ext}");
 
