@@ -253,8 +253,7 @@ internal class FileSink : IDisposable
         // until the name is free, so an archive from the same second is never overwritten.
         while (File.Exists(destPath))
         {
-            string dir = _options.LogDirectory;
-            destPath = Path.Combine(dir, $"{archiveName}_{counter++}.{ext}");
+            destPath = Path.Combine(_options.LogDirectory, $"{archiveName}_{counter++}.{ext}");
         }
         
         File.Move(sourcePath, destPath);
