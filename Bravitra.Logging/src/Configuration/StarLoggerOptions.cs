@@ -10,7 +10,7 @@ public class StarLoggerOptions
 {
     /// <summary>
     /// Gets or sets the custom console implementation to use for writing logs.
-    /// If null, Console.Out and Console.Error are used directly.
+    /// If null, entries go only to the file sink and the in-memory history.
     /// </summary>
     public IStarConsole? Console { get; set; }
 
@@ -64,8 +64,8 @@ public class StarLoggerOptions
     public LogOutputFormat ConsoleOutputFormat { get; set; } = LogOutputFormat.Prefix;
 
     /// <summary>
-    /// Gets or sets the maximum number of log entries to store in memory for retrieval via ILogStore.
-    /// 0 indicates no history (ILogStore not registered).
+    /// Gets or sets the maximum number of log entries kept in memory for retrieval via GetHistory.
+    /// 0 or less means no limit.
     /// </summary>
     public int MaxHistoryEntries { get; set; } = 0;
 }
