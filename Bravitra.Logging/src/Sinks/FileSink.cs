@@ -241,8 +241,8 @@ internal class FileSink : IDisposable
         
         if (!File.Exists(sourcePath)) return;
 
-        string creationTimeStr = File.GetLastWriteTime(sourcePath).ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture);
-        string archiveName = $"{_options.FileNamePrefix} {creationTimeStr}";
+        string lastWriteTimeStr = File.GetLastWriteTime(sourcePath).ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture);
+        string archiveName = $"{_options.FileNamePrefix} {lastWriteTimeStr}";
         string ext = GetFileExtension();
         string destPath = Path.Combine(_options.LogDirectory, $"{archiveName}.{ext}");
 
@@ -253,8 +253,7 @@ internal class FileSink : IDisposable
         // until the name is free, so an archive from the same second is never overwritten.
         while (File.Exists(destPath))
         {
-            string dir = _options.LogDirectory;
-            destPath = Path.Combine(dir, $"{archiveName}_{counter++}.{ext}");
+            destPath = Path.Combine(_options.LogDirectory, $"{archiveName}_{counter++}.{ext}");
         }
         
         File.Move(sourcePath, destPath);
