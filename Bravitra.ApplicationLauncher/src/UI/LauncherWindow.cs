@@ -59,7 +59,7 @@ namespace Bravitra.ApplicationLauncher.UI
         // non-noise message escapes.
         private readonly StatusMessageFilter _splashStatusMessages = new StatusMessageFilter();
 
-        // Issue #128: the application launcher UI uses a two-zone
+        // The application launcher UI uses a two-zone
         // composition: a 20% area owned by the host window holding a
         // StatusView, and an 80% host area owned by the LauncherWindow
         // which holds the chrome overlay and an optional content child.
@@ -70,7 +70,7 @@ namespace Bravitra.ApplicationLauncher.UI
         private Grid? _leftRail = null;
         private ContentPresenter? _leftContentHost = null;
 
-        // Issue #128: registered views and lazy initializers for the
+        // Registered views and lazy initializers for the
         // 80% host area owned by the LauncherWindow. The host surface
         // lazy-initializes its content lazily so heavy views (login
         // form, dev mode tree, etc.) do not pay startup cost.
@@ -97,7 +97,7 @@ namespace Bravitra.ApplicationLauncher.UI
             _loggingManager = appLauncher.GetRequiredSoftwareService<Bravitra.Logging.StarLoggingManager>();
 
             Title = _launcherManager.MainAppName;
-            // Issue #128: the LauncherWindow's visual character comes
+            // The LauncherWindow's visual character comes
             // from the picture backdrop, not from the developer overlay
             // chrome. The window chrome is the 20% rail (StatusView +
             // chrome) and the 80% host (StarWindow backdrop layers).
@@ -121,15 +121,15 @@ namespace Bravitra.ApplicationLauncher.UI
             // i.e. the background residing behind the viewable area.
             SetBackground(CreateHeroBackground());
           
-            // Issue #128: build the left-rail two-zone composition. The
+            // Build the left-rail two-zone composition. The
             // 20% status zone owns progress indicators; the 80% host zone
             // owns the chrome overlay and the optional content child.
             BuildLeftPaneShell();
 
-            // Issue #128: register and lazy-initialize host-area content.
+            // Register and lazy-initialize host-area content.
             RegisterContentViews();
 
-            // Issue #128: chrome lives on the host area's overlay layer.
+            // Chrome lives on the host area's overlay layer.
             // AddChromeOverlay now targets the host's overlay layer.
             AddChromeOverlay();
 
@@ -328,7 +328,7 @@ namespace Bravitra.ApplicationLauncher.UI
 
         // Enables a one time dev window chrome for the F5 mode.
         private bool _devWindowChromeEnabled;
-        // Issue #128: 80% surface remains standard chrome. The window
+        // 80% surface remains standard chrome. The window
         // surface keeps its chrome when the application enters developer
         // mode.
         private void EnableDevWindowChromeOnce()
@@ -416,7 +416,7 @@ namespace Bravitra.ApplicationLauncher.UI
         }
 
         [MemberNotNull(nameof(_chrome))]
-        // Issue #128: chrome now lives on the host area's overlay layer.
+        // Chrome lives on the host area's overlay layer.
         // The 80% window surface keeps default chrome - the LauncherWindow is
         // still a standard application window for lifecycle and the surface is still
         // standard chrome for title and borders.
@@ -445,7 +445,7 @@ namespace Bravitra.ApplicationLauncher.UI
             if (heroSrc != null) _chrome.SetLogo(heroSrc);
             _chrome!.Refresh();
 
-            // Issue #128: the chrome is added to the overlay layer of the
+            // The chrome is added to the overlay layer of the
             // host surface.
             GetOverlayLayer().IsHitTestVisible = true;
             GetOverlayLayer().Children.Add(_chrome);
@@ -453,7 +453,7 @@ namespace Bravitra.ApplicationLauncher.UI
 
 
 
-        // Issue #128: build the 20/80 left-rail composition. The host owns
+        // Build the 20/80 left-rail composition. The host owns
         // the entire LEFT side; the right side remains host-owned
         // backdrop (already belongs).
         //
@@ -605,7 +605,7 @@ namespace Bravitra.ApplicationLauncher.UI
                 grid.Children.Add(img);
             }
 
-            // Issue #128: the developer mode surface shade remains
+            // The developer mode surface shade remains
             // a window-level overlay.
             _developerBackgroundShade = new Border
             {
