@@ -192,7 +192,7 @@ namespace Bravitra.ApplicationLauncher.UI
             _leftShell.KeyboardAcceleratorPlacementMode = Microsoft.UI.Xaml.Input.KeyboardAcceleratorPlacementMode.Hidden;
             var f5 = new Microsoft.UI.Xaml.Input.KeyboardAccelerator { Key = Windows.System.VirtualKey.F5 };
             // Marking it handled keeps F5 from also reaching the focused child.
-            f5.Invoked += (a, __) => { _onDevHotkey?.Invoke(); __.Handled = true; };
+            f5.Invoked += (_, args) => { _onDevHotkey?.Invoke(); args.Handled = true; };
             _leftShell.KeyboardAccelerators.Add(f5);
 
         }
