@@ -296,9 +296,9 @@ namespace Bravitra.ApplicationLauncher.UI
                 Density.Compact => 2,
                 _ => 6
             };
-            // Used as the progress bar height, not a margin: 2, 3 or 6 pixels depending on
+            // The progress bar height: 2, 3 or 6 pixels depending on
             // density.
-            int progressMargin = density switch
+            int progressHeight = density switch
             {
                 Density.UltraCompact => 2,
                 Density.Compact => 3,
@@ -343,8 +343,8 @@ namespace Bravitra.ApplicationLauncher.UI
             {
                 Foreground = theme.AccentColor1,
                 Background = theme.FrontGroundColor,
-                Height = progressMargin,
-                Margin = new Thickness(0, 2 * (Math.Sign((double)spacingWithinRow)), 0, 0),
+                Height = progressHeight,
+                Margin = new Thickness(0, 2 * Math.Sign(spacingWithinRow), 0, 0),
                 IsIndeterminate = false
             };
             _primaryPanel.Children.Add(_primText);
@@ -372,8 +372,8 @@ namespace Bravitra.ApplicationLauncher.UI
             {
                 Foreground = theme.AccentColor1,
                 Background = theme.FrontGroundColor,
-                Height = progressMargin,
-                Margin = new Thickness(0, 2 * (Math.Sign((double)spacingWithinRow)), 0, 0),
+                Height = progressHeight,
+                Margin = new Thickness(0, 2 * Math.Sign(spacingWithinRow), 0, 0),
                 IsIndeterminate = false
             };
             _secondaryPanel.Children.Add(_secText);
