@@ -186,8 +186,7 @@ public sealed class DevModeView : UserControl
             // The colour is updated even for changes made by the code. Mode changes are applied
             // only for user-driven selections by someone with developer access.
             if ( _refreshingModes || ! CanAccessDeveloperControls ) return;
-            USERMODE mode = default;
-            if ( ( _userModeCombo.SelectedItem as ComboBoxItem )?.Tag is USERMODE parsedMode ) { mode = parsedMode; _user.SetUserMode( mode ); }
+            if ( ( _userModeCombo.SelectedItem as ComboBoxItem )?.Tag is USERMODE parsedMode ) { _user.SetUserMode( parsedMode ); }
             // The refresh is queued instead of run inline, because this handler is still inside
             // the combo's selection change and RefreshAuthorizationUi may clear and refill the
             // same combo.
