@@ -1238,7 +1238,7 @@ public sealed class DevModeView : UserControl
         {
             // The previous selection is kept to re-select the same version and build mode after
             // the list is rebuilt.
-            var previousPath = (controls.Releases.SelectedItem as ComboBoxItem)?.Tag as RemoteSoftwareUpdateFetchValidation;
+            var previousRelease = (controls.Releases.SelectedItem as ComboBoxItem)?.Tag as RemoteSoftwareUpdateFetchValidation;
             ComboBoxItem? preferred = null;
             controls.Status = "Checking " + controls.Name + "…";
             try
