@@ -1269,7 +1269,7 @@ public sealed class DevModeView : UserControl
                             Foreground = ModeColors.ForBuild(fetch.LatestBuildMode, _theme.FrontGroundColor)
                         };
                         controls.Releases.Items.Add(item);
-                        if (previousPath != null && fetch.LatestVersion == previousPath.LatestVersion && fetch.LatestBuildMode == previousPath.LatestBuildMode)
+                        if (previousRelease != null && fetch.LatestVersion == previousRelease.LatestVersion && fetch.LatestBuildMode == previousRelease.LatestBuildMode)
                             preferred = item;
                     }
                     else if (!fetch.IsValid())
@@ -1616,9 +1616,9 @@ public sealed class DevModeView : UserControl
                 ? history
                 : _mainAppManager.availableVersions.Select( app =>
                 {
-                    var recorded = history.FirstOrDefault( entry => entry.Item1 == app.Version && string.Equals( entry.Item2, app.BuildMode.ToString(), StringComparison.OrdinalIgnoreCase ) );
+                    var recorded = history.FirstOrDefault( entry => entry.Version == app.Version && string.Equals( entry.BuildMode, app.BuildMode.ToString(), StringComparison.OrdinalIgnoreCase ) );
                     // A default timestamp means no matching history record was found.
-                    return (app.Version, app.BuildMode.ToString(), recorded.Item3 != default ? recorded.Item3 : app.InstalledUtc);
+                    return (app.Version, app.BuildMode.ToString(), recorded.InstalledUtc != default ? recorded.InstalledUtc : app.InstalledUtc);
                 } ).ToList();
             details.Children.Clear();
             if ( installations.Count == 0 )
@@ -1635,9 +1635,9 @@ public sealed class DevModeView : UserControl
                 row.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = $"{installation.Version} — " });
                 // Unknown or undefined mode strings are shown as raw text instead of a coloured
                 // label.
-                if ( Enum.TryParse<BuildMode>( installation.Item2, true, out var mode ) && Enum.IsDefined( mode ) )
+                if ( Enum.TryParse<BuildMode>( installation.Mode, true, out var mode ) && Enum.IsDefined( mode ) )
                     row.Inlines.Add( ModeColors.BuildLabel( mode, _theme.FrontGroundColor ) );
-                else row.Inlines.Add( new Microsoft.UI.Xaml.Documents.Run { Text = installation.Item2 } );
+                else row.Inlines.Add( new Microsoft.UI.Xaml.Documents.Run { Text = installation.Mode } );
                 // A default timestamp is shown as "Unknown" instead of a year-one date.
                 var installed = installation.InstalledUtc == default ? "Unknown" : installation.InstalledUtc.ToLocalTime().ToString("g") + " (local)";
                 row.Inlines.Add( new Microsoft.UI.Xaml.Documents.Run { Text = $" · Installed: {installed}" } );
