@@ -1457,26 +1457,26 @@ public sealed class DevModeView : UserControl
             _statusSummary.Children.Add( CreateStatusSummaryIcon( marker ) );
         panel.Children.Add(_statusSummary);
 
-        var friendsAndUser = new StackPanel { Spacing = 10 };
-        friendsAndUser.Children.Add(_userMarker.Row);
-        AddUserDetails( friendsAndUser );
-        friendsAndUser.Children.Add(_launcherMarker.Row);
-        AddInstalledAppDetails( friendsAndUser, true );
-        friendsAndUser.Children.Add(_mainAppMarker.Row);
-        AddInstalledAppDetails( friendsAndUser, false );
+        var userAndAppStatus = new StackPanel { Spacing = 10 };
+        userAndAppStatus.Children.Add(_userMarker.Row);
+        AddUserDetails( userAndAppStatus );
+        userAndAppStatus.Children.Add(_launcherMarker.Row);
+        AddInstalledAppDetails( userAndAppStatus, true );
+        userAndAppStatus.Children.Add(_mainAppMarker.Row);
+        AddInstalledAppDetails( userAndAppStatus, false );
 
         var serviceStatus = new StackPanel { Spacing = 10 };
         serviceStatus.Children.Add(_internetMarker.Row);
         serviceStatus.Children.Add(_backendMarker.Row);
         _endpointMarkers = new StackPanel { Spacing = 8, Margin = new Thickness(12, 0, 0, 0) };
-        var endpointScroll = new StackPanel { Spacing = 10 };
-        endpointScroll.Children.Add(_endpointMarkers);
+        var endpointSection = new StackPanel { Spacing = 10 };
+        endpointSection.Children.Add(_endpointMarkers);
         var testScopeNote = CreateDeveloperText(
             "Reachability checks only. Restricted responses do not verify sign-in or API functionality. " +
             "Downloads checks the diagnostic file, not a release package.");
         testScopeNote.Opacity = 0.8;
-        endpointScroll.Children.Add(testScopeNote);
-        serviceStatus.Children.Add(endpointScroll);
+        endpointSection.Children.Add(testScopeNote);
+        serviceStatus.Children.Add(endpointSection);
 
         var statusColumns = new Grid { ColumnSpacing = 40, RowSpacing = 16, Visibility = Visibility.Collapsed };
         _statusContent = statusColumns;
@@ -1485,7 +1485,7 @@ public sealed class DevModeView : UserControl
         statusColumns.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         statusColumns.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         Grid.SetColumn(serviceStatus, 1);
-        statusColumns.Children.Add(friendsAndUser);
+        statusColumns.Children.Add(userAndAppStatus);
         statusColumns.Children.Add(serviceStatus);
         statusColumns.SizeChanged += ( _, e ) =>
         {
