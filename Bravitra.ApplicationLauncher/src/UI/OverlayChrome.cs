@@ -93,13 +93,13 @@ namespace Bravitra.ApplicationLauncher.UI
 		public void Refresh()
 		{
 			const int BRAVITRA_NOT_PUBLIC = 1;
-			var user = _user._userMode;
+			var userMode = _user._userMode;
 			// User modes whose numeric value is at most 1 count as internal. This depends on the
 			// order of the enum values.
-			bool isBravitraUser = (int)user <= BRAVITRA_NOT_PUBLIC;
-			var userLabel = $"Launcher v.{_launcherManager.version}";
+			bool isBravitraUser = (int)userMode <= BRAVITRA_NOT_PUBLIC;
+			var versionLabel = $"Launcher v.{_launcherManager.version}";
 			_version.Inlines.Clear();
-			_version.Inlines.Add(new Run { Text = userLabel });
+			_version.Inlines.Add(new Run { Text = versionLabel });
 
 			// Non-production build modes are shown only to internal users; public users see just
 			// the launcher version.
@@ -116,7 +116,7 @@ namespace Bravitra.ApplicationLauncher.UI
 			// empty or whitespace value shows "unknown".
 			string hashText = string.IsNullOrWhiteSpace(gitHash) ? "unknown" : gitHash.Substring(0, Math.Min(7, gitHash.Length));
 			_version.Inlines.Add(new Run { Text = " | Commit SHA: " + hashText + " | User mode: " });
-			_version.Inlines.Add(ModeColors.UserLabel(user, theme.FrontGroundColor));
+			_version.Inlines.Add(ModeColors.UserLabel(userMode, theme.FrontGroundColor));
 		}
 		public void SetLogo(ImageSource? source) { }
 		public void ShowExit(bool show) => _exit.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
