@@ -186,8 +186,7 @@ public sealed class DevModeView : UserControl
             // The colour is updated even for changes made by the code. Mode changes are applied
             // only for user-driven selections by someone with developer access.
             if ( _refreshingModes || ! CanAccessDeveloperControls ) return;
-            USERMODE mode = default;
-            if ( ( _userModeCombo.SelectedItem as ComboBoxItem )?.Tag is USERMODE parsedMode ) { mode = parsedMode; _user.SetUserMode( mode ); }
+            if ( ( _userModeCombo.SelectedItem as ComboBoxItem )?.Tag is USERMODE parsedMode ) { _user.SetUserMode( parsedMode ); }
             // The refresh is queued instead of run inline, because this handler is still inside
             // the combo's selection change and RefreshAuthorizationUi may clear and refill the
             // same combo.
@@ -1239,7 +1238,7 @@ public sealed class DevModeView : UserControl
         {
             // The previous selection is kept to re-select the same version and build mode after
             // the list is rebuilt.
-            var previousPath = (controls.Releases.SelectedItem as ComboBoxItem)?.Tag as RemoteSoftwareUpdateFetchValidation;
+            var previousRelease = (controls.Releases.SelectedItem as ComboBoxItem)?.Tag as RemoteSoftwareUpdateFetchValidation;
             ComboBoxItem? preferred = null;
             controls.Status = "Checking " + controls.Name + "…";
             try
@@ -1270,7 +1269,7 @@ public sealed class DevModeView : UserControl
                             Foreground = ModeColors.ForBuild(fetch.LatestBuildMode, _theme.FrontGroundColor)
                         };
                         controls.Releases.Items.Add(item);
-                        if (previousPath != null && fetch.LatestVersion == previousPath.LatestVersion && fetch.LatestBuildMode == previousPath.LatestBuildMode)
+                        if (previousRelease != null && fetch.LatestVersion == previousRelease.LatestVersion && fetch.LatestBuildMode == previousRelease.LatestBuildMode)
                             preferred = item;
                     }
                     else if (!fetch.IsValid())
@@ -1458,26 +1457,26 @@ public sealed class DevModeView : UserControl
             _statusSummary.Children.Add( CreateStatusSummaryIcon( marker ) );
         panel.Children.Add(_statusSummary);
 
-        var friendsAndUser = new StackPanel { Spacing = 10 };
-        friendsAndUser.Children.Add(_userMarker.Row);
-        AddUserDetails( friendsAndUser );
-        friendsAndUser.Children.Add(_launcherMarker.Row);
-        AddInstalledAppDetails( friendsAndUser, true );
-        friendsAndUser.Children.Add(_mainAppMarker.Row);
-        AddInstalledAppDetails( friendsAndUser, false );
+        var userAndAppStatus = new StackPanel { Spacing = 10 };
+        userAndAppStatus.Children.Add(_userMarker.Row);
+        AddUserDetails( userAndAppStatus );
+        userAndAppStatus.Children.Add(_launcherMarker.Row);
+        AddInstalledAppDetails( userAndAppStatus, true );
+        userAndAppStatus.Children.Add(_mainAppMarker.Row);
+        AddInstalledAppDetails( userAndAppStatus, false );
 
         var serviceStatus = new StackPanel { Spacing = 10 };
         serviceStatus.Children.Add(_internetMarker.Row);
         serviceStatus.Children.Add(_backendMarker.Row);
         _endpointMarkers = new StackPanel { Spacing = 8, Margin = new Thickness(12, 0, 0, 0) };
-        var endpointScroll = new StackPanel { Spacing = 10 };
-        endpointScroll.Children.Add(_endpointMarkers);
+        var endpointSection = new StackPanel { Spacing = 10 };
+        endpointSection.Children.Add(_endpointMarkers);
         var testScopeNote = CreateDeveloperText(
             "Reachability checks only. Restricted responses do not verify sign-in or API functionality. " +
             "Downloads checks the diagnostic file, not a release package.");
         testScopeNote.Opacity = 0.8;
-        endpointScroll.Children.Add(testScopeNote);
-        serviceStatus.Children.Add(endpointScroll);
+        endpointSection.Children.Add(testScopeNote);
+        serviceStatus.Children.Add(endpointSection);
 
         var statusColumns = new Grid { ColumnSpacing = 40, RowSpacing = 16, Visibility = Visibility.Collapsed };
         _statusContent = statusColumns;
@@ -1486,7 +1485,7 @@ public sealed class DevModeView : UserControl
         statusColumns.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         statusColumns.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         Grid.SetColumn(serviceStatus, 1);
-        statusColumns.Children.Add(friendsAndUser);
+        statusColumns.Children.Add(userAndAppStatus);
         statusColumns.Children.Add(serviceStatus);
         statusColumns.SizeChanged += ( _, e ) =>
         {
@@ -1617,9 +1616,9 @@ public sealed class DevModeView : UserControl
                 ? history
                 : _mainAppManager.availableVersions.Select( app =>
                 {
-                    var recorded = history.FirstOrDefault( entry => entry.Item1 == app.Version && string.Equals( entry.Item2, app.BuildMode.ToString(), StringComparison.OrdinalIgnoreCase ) );
+                    var recorded = history.FirstOrDefault( entry => entry.Version == app.Version && string.Equals( entry.BuildMode, app.BuildMode.ToString(), StringComparison.OrdinalIgnoreCase ) );
                     // A default timestamp means no matching history record was found.
-                    return (app.Version, app.BuildMode.ToString(), recorded.Item3 != default ? recorded.Item3 : app.InstalledUtc);
+                    return (app.Version, app.BuildMode.ToString(), recorded.InstalledUtc != default ? recorded.InstalledUtc : app.InstalledUtc);
                 } ).ToList();
             details.Children.Clear();
             if ( installations.Count == 0 )
@@ -1636,9 +1635,9 @@ public sealed class DevModeView : UserControl
                 row.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = $"{installation.Version} — " });
                 // Unknown or undefined mode strings are shown as raw text instead of a coloured
                 // label.
-                if ( Enum.TryParse<BuildMode>( installation.Item2, true, out var mode ) && Enum.IsDefined( mode ) )
+                if ( Enum.TryParse<BuildMode>( installation.Mode, true, out var mode ) && Enum.IsDefined( mode ) )
                     row.Inlines.Add( ModeColors.BuildLabel( mode, _theme.FrontGroundColor ) );
-                else row.Inlines.Add( new Microsoft.UI.Xaml.Documents.Run { Text = installation.Item2 } );
+                else row.Inlines.Add( new Microsoft.UI.Xaml.Documents.Run { Text = installation.Mode } );
                 // A default timestamp is shown as "Unknown" instead of a year-one date.
                 var installed = installation.InstalledUtc == default ? "Unknown" : installation.InstalledUtc.ToLocalTime().ToString("g") + " (local)";
                 row.Inlines.Add( new Microsoft.UI.Xaml.Documents.Run { Text = $" · Installed: {installed}" } );
